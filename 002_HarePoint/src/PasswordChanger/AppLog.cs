@@ -1,0 +1,37 @@
+using System;
+using Microsoft.SharePoint;
+
+namespace HarePoint.PasswordChanger
+{
+	internal static class AppLog
+	{
+		public static void Write(Attempt attempt)
+		{
+			var thread = new System.Threading.Thread(Write);
+			thread.Start(attempt);
+		}
+
+		private static void Write(object objAttempt)
+		{
+			var attempt = objAttempt as Attempt;
+
+			if (attempt == null)
+				return;
+
+			SPSecurity.RunWithElevatedPrivileges(() =>
+				{
+					using(var siteCollection = new SPSite(attempt.SiteCollectionUrl))
+					{
+						SPList logList = siteCollection.RootWeb.Lists.TryGetList("HarePoint Password Change Log List");
+						if(logList == null) return;
+
+						SPListItem item = logList.Items.Add();
+						item["TimeStamp"] = DateTime.Now;
+						item["User"] = attempt.User;
+						item["Result"] = attempt.Result;
+						item.Update();
+					}
+				});
+		}
+	}
+}

@@ -1,0 +1,8 @@
+using BelreTia.Common;
+
+namespace BelreTia.BusinessCards.Layouts
+{
+	public partial class CardTemplateHelp : Microsoft.SharePoint.WebControls.LayoutsPageBase
+	{
+	}
+}
