@@ -1,0 +1,52 @@
+// Stand-in for the SharePoint server: the farm's content (servers, web applications, site
+// collections with their webs, users, features, ...) lives in one XML file whose path comes
+// from SHAREPOINT_FARM. Objects read it when they are created and write it back on Update().
+// <Farm>
+//   <Server Name="SP01"><ServiceInstance Service="WebService"/></Server>
+//   <WebApplication Name="SharePoint - 80">
+//     <Site Url="http://localhost:8080">
+//       <Feature Id="..."/>
+//       <User Login="CONTOSO\alice" Name="Alice" Email="alice@contoso.local" IsSiteAdmin="true"/>
+//       <Web Title="Home"/>
+//     </Site>
+//   </WebApplication>
+// </Farm>
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Xml.Linq;
+
+namespace Microsoft.SharePoint.Administration
+{
+    internal static class FarmStore
+    {
+        public static string FilePath { get { return Environment.GetEnvironmentVariable("SHAREPOINT_FARM"); } }
+
+        /// <summary>Reads the farm; an unset or missing file throws, as a server outside a farm does.</summary>
+        public static XDocument Load()
+        {
+            if (string.IsNullOrEmpty(FilePath) || !File.Exists(FilePath)) throw new InvalidOperationException("The local farm is not accessible (SHAREPOINT_FARM).");
+            return XDocument.Load(FilePath);
+        }
+
+        public static void Save(XNode node) { node.Document.Save(FilePath); }
+
+        public static string Attr(XElement e, string name) { return (string)e.Attribute(name); }
+    }
+}
+
+namespace Microsoft.SharePoint
+{
+    public abstract class SPBaseCollection<T> : IEnumerable<T>
+    {
+        protected readonly List<T> items;
+
+        protected SPBaseCollection(IEnumerable<T> items) { this.items = new List<T>(items); }
+
+        public int Count { get { return items.Count; } }
+        public T this[int index] { get { return items[index]; } }
+        public IEnumerator<T> GetEnumerator() { return items.GetEnumerator(); }
+        IEnumerator IEnumerable.GetEnumerator() { return items.GetEnumerator(); }
+    }
+}
