@@ -6,12 +6,24 @@ using System.Xml.Linq;
 
 namespace System.DirectoryServices
 {
+    [Flags]
+    public enum AuthenticationTypes { None = 0, Secure = 1 }
+
     public class DirectoryEntry : IDisposable
     {
         XDocument doc;
         XElement node;
 
         public DirectoryEntry(string path) { Path = path; }
+
+        public DirectoryEntry(string path, string username, string password, AuthenticationTypes authenticationType) : this(path, username, password) { }
+
+        public DirectoryEntry(string path, string username, string password)
+        {
+            Path = path;
+            Username = username;
+            Password = password;
+        }
 
         internal DirectoryEntry(XDocument doc, XElement node, string path)
         {
@@ -21,6 +33,20 @@ namespace System.DirectoryServices
         }
 
         public string Path { get; set; }
+        public string Username { get; set; }
+        public string Password { get; set; }
+
+        /// <summary>Binds: the object must exist and the entry's credentials, when given, must be valid.</summary>
+        public object NativeObject
+        {
+            get
+            {
+                XElement bound = Node;
+                if (Username != null && !DirectoryStore.CheckCredentials(Document, Username, Password))
+                    throw new Runtime.InteropServices.COMException("Logon failure: unknown user name or bad password.");
+                return bound;
+            }
+        }
 
         /// <summary>The object behind the path; a path the directory lacks throws, as a bind does.</summary>
         internal XElement Node
@@ -49,6 +75,21 @@ namespace System.DirectoryServices
 
         public DirectoryEntries Children { get { return new DirectoryEntries(this); } }
 
+        /// <summary>A group's IsMember: whether the object at that ADsPath is a direct member.</summary>
+        public object Invoke(string methodName, params object[] args)
+        {
+            if (methodName != "IsMember") throw new NotSupportedException(methodName);
+            XElement member = DirectoryStore.Resolve(Document, (string)args[0]);
+            return member != null && DirectoryStore.Values(Node, "member").Any(m => DirectoryStore.Same((string)m, DirectoryStore.DistinguishedName(member)) || DirectoryStore.Same((string)m, DirectoryStore.NameOf(member)));
+        }
+
+        /// <summary>PasswordLastChanged: pwdLastSet as a local time.</summary>
+        public object InvokeGet(string propertyName)
+        {
+            if (propertyName != "PasswordLastChanged") throw new NotSupportedException(propertyName);
+            return DateTime.FromFileTime((long)DirectoryStore.Values(Node, "pwdLastSet").Single());
+        }
+
         public void Dispose() { }
     }
 
@@ -61,7 +102,17 @@ namespace System.DirectoryServices
         public IEnumerator GetEnumerator()
         {
             string prefix = parent.Path.Split(',')[0].TrimEnd('/');
-            return parent.Node.Elements().Select(c => new DirectoryEntry(parent.Document, c, prefix + "/" + DirectoryStore.NameOf(c))).GetEnumerator();
+            return parent.Node.Elements().Select(c => Child(c, prefix)).GetEnumerator();
+        }
+
+        DirectoryEntry Child(XElement c, string prefix) { return new DirectoryEntry(parent.Document, c, prefix + "/" + DirectoryStore.NameOf(c)); }
+
+        /// <summary>The child of that name and class; a missing one throws.</summary>
+        public DirectoryEntry Find(string name, string schemaClassName)
+        {
+            XElement c = parent.Node.Elements().FirstOrDefault(e => DirectoryStore.Same(DirectoryStore.NameOf(e), name) && DirectoryStore.Same(e.Name.LocalName, schemaClassName));
+            if (c == null) throw new Runtime.InteropServices.COMException("The user name could not be found: " + name);
+            return Child(c, parent.Path.Split(',')[0].TrimEnd('/'));
         }
     }
 

@@ -9,6 +9,8 @@ namespace System.DirectoryServices
 {
     public enum SearchScope { Base, OneLevel, Subtree }
 
+    public enum ReferralChasingOption { None = 0, All = 0x60 }
+
     public class DirectorySearcher : IDisposable
     {
         public DirectorySearcher(DirectoryEntry searchRoot)
@@ -19,10 +21,25 @@ namespace System.DirectoryServices
             PropertiesToLoad = new StringCollection();
         }
 
+        public DirectorySearcher(DirectoryEntry searchRoot, string filter, string[] propertiesToLoad) : this(searchRoot, filter, propertiesToLoad, SearchScope.Subtree) { }
+
+        public DirectorySearcher(DirectoryEntry searchRoot, string filter, string[] propertiesToLoad, SearchScope scope) : this(searchRoot)
+        {
+            Filter = filter;
+            SearchScope = scope;
+            if (propertiesToLoad != null) PropertiesToLoad.AddRange(propertiesToLoad);
+        }
+
         public DirectoryEntry SearchRoot { get; set; }
+        public int SizeLimit { get; set; }
+        public int PageSize { get; set; }
         public string Filter { get; set; }
         public SearchScope SearchScope { get; set; }
         public bool CacheResults { get; set; }
+        public ReferralChasingOption ReferralChasing { get; set; }
+
+        /// <summary>With a base search: the search runs over the objects the root's attribute of that name (e.g. member) names.</summary>
+        public string AttributeScopeQuery { get; set; }
         public StringCollection PropertiesToLoad { get; private set; }
 
         public SearchResultCollection FindAll()
@@ -30,9 +47,13 @@ namespace System.DirectoryServices
             XElement root = SearchRoot.Node;
             IEnumerable<XElement> scope = SearchScope == SearchScope.Base ? new[] { root }
                 : SearchScope == SearchScope.OneLevel ? root.Elements() : new[] { root }.Concat(root.Descendants().Where(d => d.Parent.Name == "Domain" || d.Parent.Name == "Machine"));
+            if (!string.IsNullOrEmpty(AttributeScopeQuery))
+                scope = DirectoryStore.Values(root, AttributeScopeQuery).SelectMany(v => root.Parent.Elements().Where(o => DirectoryStore.Same((string)v, DirectoryStore.DistinguishedName(o)) || DirectoryStore.Same((string)v, DirectoryStore.NameOf(o))));
             LdapFilter filter = LdapFilter.Parse(Filter);
             string[] load = PropertiesToLoad.Cast<string>().ToArray();
-            return new SearchResultCollection(scope.Where(filter.Matches).Select(o => new SearchResult(o, load)).ToList());
+            IEnumerable<XElement> found = scope.Where(filter.Matches);
+            if (SizeLimit > 0) found = found.Take(SizeLimit);
+            return new SearchResultCollection(found.Select(o => new SearchResult(SearchRoot, o, load)).ToList());
         }
 
         public SearchResult FindOne() { return FindAll().Cast<SearchResult>().FirstOrDefault(); }
@@ -55,9 +76,11 @@ namespace System.DirectoryServices
     public class SearchResult
     {
         readonly XElement node;
+        readonly DirectoryEntry root;
 
-        internal SearchResult(XElement node, string[] load)
+        internal SearchResult(DirectoryEntry root, XElement node, string[] load)
         {
+            this.root = root;
             this.node = node;
             IEnumerable<string> names = load.Length == 0 ? DirectoryStore.Names(node) : load;
             Properties = new ResultPropertyCollection();
@@ -72,6 +95,9 @@ namespace System.DirectoryServices
         public string Path { get { return "LDAP://" + DirectoryStore.DistinguishedName(node); } }
 
         public ResultPropertyCollection Properties { get; private set; }
+
+        /// <summary>The found object, bound with the search root's credentials.</summary>
+        public DirectoryEntry GetDirectoryEntry() { return new DirectoryEntry(root.Document, node, Path) { Username = root.Username, Password = root.Password }; }
     }
 
     public class ResultPropertyCollection : IEnumerable

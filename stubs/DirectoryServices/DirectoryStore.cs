@@ -24,6 +24,7 @@ namespace System.DirectoryServices
             { "MinPasswordLength", typeof(int) }, { "PasswordHistoryLength", typeof(int) },
             { "minPwdLength", typeof(int) }, { "pwdHistoryLength", typeof(int) }, { "pwdProperties", typeof(int) },
             { "pwdLastSet", typeof(long) }, { "maxPwdAge", typeof(long) }, { "minPwdAge", typeof(long) },
+            { "primaryGroupID", typeof(int) }, { "primaryGroupToken", typeof(int) },
             { "thumbnailPhoto", typeof(byte[]) }, { "jpegPhoto", typeof(byte[]) },
         };
 
@@ -80,6 +81,7 @@ namespace System.DirectoryServices
             if (single != null) raw.Add(single);
             raw.AddRange(e.Elements().Where(c => Same(c.Name.LocalName, name)).Select(c => c.Value));
 
+            if (raw.Count == 0 && IsMachine(e.Parent ?? e) && Attribute(e.Parent, name) != null) raw.Add(Attribute(e.Parent, name));
             if (raw.Count == 0)
             {
                 if (Same(name, "objectClass")) raw.AddRange(ObjectClasses(e));
@@ -88,6 +90,27 @@ namespace System.DirectoryServices
                 else if (Same(name, "name") || Same(name, "cn")) raw.Add(NameOf(e));
             }
             return raw.Select(v => Convert(name, v)).ToList();
+        }
+
+        /// <summary>
+        /// A login (DOMAIN\name, name@domain or name) and its password against the directory: a
+        /// domain's or a machine's user with that password attribute.
+        /// </summary>
+        public static bool CheckCredentials(XDocument doc, string login, string password)
+        {
+            XElement user = FindAccount(doc, login);
+            return user != null && (string)user.Attribute("password") == password;
+        }
+
+        /// <summary>The user of a login: DOMAIN\name (a domain or machine), name@dns, or a name in any domain.</summary>
+        public static XElement FindAccount(XDocument doc, string login)
+        {
+            string container = null, name = login;
+            if (login.Contains("\\")) { container = login.Substring(0, login.IndexOf('\\')); name = login.Substring(login.IndexOf('\\') + 1); }
+            else if (login.Contains("@")) { container = login.Substring(login.IndexOf('@') + 1); name = login.Substring(0, login.IndexOf('@')); }
+            IEnumerable<XElement> containers = container == null ? doc.Root.Elements("Domain")
+                : new[] { FindDomain(doc, container) ?? FindMachine(doc, container) }.Where(c => c != null);
+            return containers.SelectMany(c => c.Elements("user")).FirstOrDefault(u => Same(NameOf(u), name));
         }
 
         public static IEnumerable<string> ObjectClasses(XElement e)

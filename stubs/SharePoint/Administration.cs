@@ -33,6 +33,10 @@ namespace Microsoft.SharePoint.Administration
             }
         }
 
+        public SPSolutionCollection Solutions { get { return new SPSolutionCollection(Element.Elements("Solution").Select(e => new SPSolution(e))); } }
+
+        public SPFeatureDefinitionCollection FeatureDefinitions { get { return new SPFeatureDefinitionCollection(SPFeatureDefinition.All()); } }
+
         internal SPService GetService(string name) { return name == SPWebService.ServiceName ? new SPWebService(this) : new SPService(this, name); }
     }
 
@@ -86,6 +90,49 @@ namespace Microsoft.SharePoint.Administration
         internal SPWebApplication(XElement element) : base(element) { }
 
         public SPSiteCollection Sites { get { return new SPSiteCollection(Element.Elements("Site").Select(s => new SPSite(s))); } }
+
+        public SPJobDefinitionCollection JobDefinitions { get { return new SPJobDefinitionCollection(this); } }
+
+        /// <summary>The outgoing mail server (the OutboundMailServer attribute), null when none is set.</summary>
+        public SPOutboundMailServiceInstance OutboundMailServiceInstance
+        {
+            get { return FarmStore.Attr(Element, "OutboundMailServer") == null ? null : new SPOutboundMailServiceInstance(FarmStore.Attr(Element, "OutboundMailServer")); }
+        }
+
+        public string OutboundMailSenderAddress { get { return FarmStore.Attr(Element, "OutboundMailSenderAddress"); } }
+        public string OutboundMailReplyToAddress { get { return FarmStore.Attr(Element, "OutboundMailReplyToAddress"); } }
+    }
+
+    public class SPOutboundMailServiceInstance
+    {
+        internal SPOutboundMailServiceInstance(string address) { Server = new SPOutboundMailServer(address); }
+
+        public SPOutboundMailServer Server { get; private set; }
+    }
+
+    public class SPOutboundMailServer
+    {
+        internal SPOutboundMailServer(string address) { Address = address; }
+
+        public string Address { get; private set; }
+    }
+
+    /// <summary>A farm solution (a Solution element) and the servers it is deployed to (its DeployedServer elements).</summary>
+    public class SPSolution : SPPersistedObject
+    {
+        internal SPSolution(XElement element) : base(element) { }
+
+        public SPServerCollection DeployedServers
+        {
+            get { return new SPServerCollection(Element.Elements("DeployedServer").Select(d => new SPServer(null, Element.Document.Root.Elements("Server").First(s => FarmStore.Attr(s, "Name") == FarmStore.Attr(d, "Name"))))); }
+        }
+    }
+
+    public class SPSolutionCollection : SPBaseCollection<SPSolution>
+    {
+        internal SPSolutionCollection(IEnumerable<SPSolution> i) : base(i) { }
+
+        public SPSolution this[string name] { get { return items.FirstOrDefault(s => s.Name == name); } }
     }
 
     public class SPServerCollection : SPBaseCollection<SPServer> { internal SPServerCollection(IEnumerable<SPServer> i) : base(i) { } }

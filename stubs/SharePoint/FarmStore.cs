@@ -23,14 +23,39 @@ namespace Microsoft.SharePoint.Administration
     {
         public static string FilePath { get { return Environment.GetEnvironmentVariable("SHAREPOINT_FARM"); } }
 
-        /// <summary>Reads the farm; an unset or missing file throws, as a server outside a farm does.</summary>
+        static XDocument cached;
+        static string cachedPath;
+        static DateTime cachedTime;
+
+        /// <summary>
+        /// Reads the farm; an unset or missing file throws, as a server outside a farm does. Within a
+        /// process all objects share one document until another process writes the file.
+        /// </summary>
         public static XDocument Load()
         {
-            if (string.IsNullOrEmpty(FilePath) || !File.Exists(FilePath)) throw new InvalidOperationException("The local farm is not accessible (SHAREPOINT_FARM).");
-            return XDocument.Load(FilePath);
+            string path = FilePath;
+            if (string.IsNullOrEmpty(path) || !File.Exists(path)) throw new InvalidOperationException("The local farm is not accessible (SHAREPOINT_FARM).");
+            lock (typeof(FarmStore))
+            {
+                DateTime time = File.GetLastWriteTimeUtc(path);
+                if (cached == null || cachedPath != path || cachedTime != time)
+                {
+                    cached = XDocument.Load(path);
+                    cachedPath = path;
+                    cachedTime = time;
+                }
+                return cached;
+            }
         }
 
-        public static void Save(XNode node) { node.Document.Save(FilePath); }
+        public static void Save(XNode node)
+        {
+            lock (typeof(FarmStore))
+            {
+                node.Document.Save(FilePath);
+                if (node.Document == cached) cachedTime = File.GetLastWriteTimeUtc(FilePath);
+            }
+        }
 
         public static string Attr(XElement e, string name) { return (string)e.Attribute(name); }
     }

@@ -1,10 +1,12 @@
-// Stand-in for the site collection, its webs, users and features (Microsoft.SharePoint).
+// Stand-in for the site collection, its webs, users, groups and property bags (Microsoft.SharePoint).
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
 using Microsoft.SharePoint.Administration;
+using Microsoft.SharePoint.Workflow;
 
 namespace Microsoft.SharePoint
 {
@@ -28,11 +30,20 @@ namespace Microsoft.SharePoint
 
         public string Url { get { return FarmStore.Attr(Element, "Url").TrimEnd('/'); } }
 
-        public SPFeatureCollection Features { get { return new SPFeatureCollection(Element.Elements("Feature").Select(f => new SPFeature(f))); } }
+        public SPFeatureCollection Features { get { return new SPFeatureCollection(this, Element); } }
 
         public SPWeb RootWeb { get { return new SPWeb(this, Element.Element("Web")); } }
 
+        public bool AllowUnsafeUpdates { get; set; }
+
+        public SPWebApplication WebApplication { get { return new SPWebApplication(Element.Parent); } }
+
+        public SPWorkflowManager WorkflowManager { get { return new SPWorkflowManager(); } }
+
         public SPWeb OpenWeb() { return RootWeb; }
+
+        /// <summary>The root web's gallery of that kind; SharePoint creates it with the site collection.</summary>
+        public SPList GetCatalog(SPListTemplateType typeCatalog) { return RootWeb.Lists.Ensure(typeCatalog.ToString(), typeCatalog.ToString()); }
 
         public void Dispose() { }
     }
@@ -49,8 +60,53 @@ namespace Microsoft.SharePoint
 
         public SPSite Site { get; private set; }
 
+        public string Url { get { return Site.Url; } }
+
+        public bool AllowUnsafeUpdates { get; set; }
+
+        public CultureInfo UICulture { get { return CultureInfo.InvariantCulture; } }
+
+        public SPPropertyBag Properties { get { return new SPPropertyBag(Element); } }
+
+        public SPListCollection Lists { get { return new SPListCollection(this); } }
+
+        /// <summary>The list templates of the features active on the site collection and this web.</summary>
+        public SPListTemplateCollection ListTemplates
+        {
+            get
+            {
+                var active = Site.Features.Select(f => f.DefinitionId).ToList();
+                return new SPListTemplateCollection(SPFeatureDefinition.All().Where(d => active.Contains(d.Id))
+                    .SelectMany(d => d.Elements("ListTemplate")).Select(t => new SPListTemplate(t)));
+            }
+        }
+
         /// <summary>The users of the site collection.</summary>
-        public SPUserCollection SiteUsers { get { return new SPUserCollection(Site.Element.Elements("User").Select(u => new SPUser(u))); } }
+        public SPUserCollection SiteUsers { get { return new SPUserCollection(Site.Element.Elements("User").Select(u => new SPUser(this, u))); } }
+
+        /// <summary>The site collection's user information list: an item a user, with Name (the login) and IsActive.</summary>
+        public SPList SiteUserInfoList
+        {
+            get
+            {
+                SPList list = new SPList(this, new XElement("List", new XAttribute("Title", "User Information List")));
+                foreach (SPUser u in SiteUsers) list.Items.Add(new Dictionary<string, object> { { "Name", u.LoginName }, { "IsActive", true } });
+                return list;
+            }
+        }
+
+        /// <summary>The user signed in to this request (see SPContext).</summary>
+        public SPUser CurrentUser { get; internal set; }
+
+        /// <summary>Gives the site user of that login; a login the site lacks throws.</summary>
+        public SPUser EnsureUser(string logonName)
+        {
+            SPUser user = SiteUsers.FirstOrDefault(u => string.Equals(u.LoginName, logonName, StringComparison.OrdinalIgnoreCase));
+            if (user == null) throw new SPException(string.Format("The user with the specified logonName cannot be found in Active Directory: {0}", logonName));
+            return user;
+        }
+
+        public SPWorkflowAssociationCollection WorkflowAssociations { get { return new SPWorkflowAssociationCollection(Element.Elements("WorkflowAssociation").Select(w => new SPWorkflowAssociation(w))); } }
 
         public void Dispose() { }
     }
@@ -58,21 +114,73 @@ namespace Microsoft.SharePoint
     public class SPUser
     {
         internal readonly XElement Element;
+        readonly SPWeb web;
 
-        internal SPUser(XElement element) { Element = element; }
+        internal SPUser(SPWeb web, XElement element)
+        {
+            this.web = web;
+            Element = element;
+        }
 
+        public int ID { get { return Element.Parent.Elements("User").ToList().IndexOf(Element) + 1; } }
         public string LoginName { get { return FarmStore.Attr(Element, "Login"); } }
+        public string Name { get { return FarmStore.Attr(Element, "Name") ?? LoginName; } }
+        public string Email { get { return FarmStore.Attr(Element, "Email") ?? ""; } }
+        public bool IsSiteAdmin { get { return (bool?)Element.Attribute("IsSiteAdmin") ?? false; } }
+        public bool IsDomainGroup { get { return (bool?)Element.Attribute("IsDomainGroup") ?? false; } }
+        public bool IsApplicationPrincipal { get { return false; } }
+
+        /// <summary>The site collection's groups that have this user as a member.</summary>
+        public SPGroupCollection Groups
+        {
+            get
+            {
+                return new SPGroupCollection(Element.Parent.Elements("Group")
+                    .Where(g => g.Elements("Member").Any(m => string.Equals(m.Value, LoginName, StringComparison.OrdinalIgnoreCase)))
+                    .Select(g => new SPGroup(g)));
+            }
+        }
     }
 
-    public class SPFeature
+    public class SPGroup
     {
         internal readonly XElement Element;
 
-        internal SPFeature(XElement element) { Element = element; }
+        internal SPGroup(XElement element) { Element = element; }
 
-        public Guid DefinitionId { get { return new Guid(FarmStore.Attr(Element, "Id")); } }
+        public string Name { get { return FarmStore.Attr(Element, "Name"); } }
+    }
+
+    /// <summary>A web's property bag: the web's Property elements; Update writes them back.</summary>
+    public class SPPropertyBag
+    {
+        readonly XElement web;
+
+        internal SPPropertyBag(XElement web) { this.web = web; }
+
+        XElement Find(string key) { return web.Elements("Property").FirstOrDefault(p => FarmStore.Attr(p, "Key") == key); }
+
+        public bool ContainsKey(string key) { return Find(key) != null; }
+
+        public string this[string key]
+        {
+            get { XElement p = Find(key); return p == null ? null : FarmStore.Attr(p, "Value"); }
+            set
+            {
+                XElement p = Find(key);
+                if (p == null) web.Add(p = new XElement("Property", new XAttribute("Key", key)));
+                p.SetAttributeValue("Value", value);
+            }
+        }
+
+        public void Update() { FarmStore.Save(web); }
+    }
+
+    public class SPException : Exception
+    {
+        public SPException(string message) : base(message) { }
     }
 
     public class SPUserCollection : SPBaseCollection<SPUser> { internal SPUserCollection(IEnumerable<SPUser> i) : base(i) { } }
-    public class SPFeatureCollection : SPBaseCollection<SPFeature> { internal SPFeatureCollection(IEnumerable<SPFeature> i) : base(i) { } }
+    public class SPGroupCollection : SPBaseCollection<SPGroup> { internal SPGroupCollection(IEnumerable<SPGroup> i) : base(i) { } }
 }

@@ -73,7 +73,7 @@ namespace HarePoint.Licensing
                             domainOrComputer = user.Domain;
                         // Each domain or machine's disabled list is fetched once and sorted, so
                         // BinarySearch can use the same comparer.
-                        if (!disabledLogins.ContainsKey(domainOrComputer) && user.Type != UserType.None)
+                        if (!disabledLogins.ContainsKey(domainOrComputer) && user.Type != UserType.Invalid)
                         {
                             if (user.Type == UserType.ActiveDirectory)
                                 disabledLogins.Add(domainOrComputer, GetDisabledDomainUsers(domainOrComputer));
@@ -81,7 +81,7 @@ namespace HarePoint.Licensing
                                 disabledLogins.Add(domainOrComputer, GetDisabledLocalUsers(domainOrComputer));
                             disabledLogins[domainOrComputer].Sort(StringComparer.OrdinalIgnoreCase);
                         }
-                        // Users whose domain type is None never get a list, so they are never
+                        // Users whose domain type is Invalid never get a list, so they are never
                         // counted here.
                         if (disabledLogins.ContainsKey(domainOrComputer) && disabledLogins[domainOrComputer].BinarySearch(user.Name, StringComparer.OrdinalIgnoreCase) < 0 && settings.UserFilter.Filter(loginName, user))
                             usersCount++;

@@ -85,5 +85,30 @@ namespace HarePoint.PasswordChanger
 		{
 			return credentials == null || string.IsNullOrEmpty(credentials.Login);
 		}
+
+		public bool IsNullOrEmpty()
+		{
+			return IsNullOrEmpty(this);
+		}
+
+		/// <summary>
+		/// Binds to the login's domain (DOMAIN\name) with the login and password; a wrong one fails.
+		/// </summary>
+		[XmlIgnore]
+		public bool IsValid
+		{
+			get
+			{
+				try
+				{
+					using (var entry = new System.DirectoryServices.DirectoryEntry("LDAP://" + Login.Split('\\')[0], Login, Password))
+						return entry.NativeObject != null;
+				}
+				catch
+				{
+					return false;
+				}
+			}
+		}
 	}
 }

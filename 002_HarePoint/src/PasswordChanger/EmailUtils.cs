@@ -74,7 +74,6 @@ namespace HarePoint.PasswordChanger
                             LogOS oS = new LogOS("HarePoint Password Change",DisableDebug);
                             oS.Write(smtpSettings.SSLWarning, EventLogEntryType.Error);
                         }
-                    smtpSettings.isSSLWarning = true;
                         return sslPolicyErrors == SslPolicyErrors.None;
                     };
                 }

@@ -85,7 +85,7 @@ namespace HarePoint.PasswordChanger
 							{
 								try
 								{
-	                                if ((settings.ExpirationNotification.UserFilter.FilterType == UserFilterType.Include
+	                                if ((settings.ExpirationNotification.UserFilter.FilterType == UserFilterType.Inherited
 	                                     && settings.UserFilter.Filter(spUser, user))
 	                                    || (settings.ExpirationNotification.UserFilter.FilterType == UserFilterType.Exclude
 	                                        && settings.ExpirationNotification.UserFilter.Filter(spUser, user)))

@@ -40,7 +40,7 @@ namespace HarePoint.PasswordChanger
                     oS.Write("Building of PA action completed.", System.Diagnostics.EventLogEntryType.Information);
                     // The Default type runs the URL as client script. Custom types navigate to it
                     // instead.
-                    if (appSettings.PersonalActionType == PersonalActionType.Default)
+                    if (appSettings.PersonalActionType == PersonalActionUrlType.Default)
                     {
                         oS.Write("Default PA. Getting Url...", System.Diagnostics.EventLogEntryType.Information);
                         this._action.ClientOnClickScript = appSettings.GetPersonalActionUrl(SPContext.Current.Web);

@@ -1,6 +1,6 @@
 using System.Web.UI.WebControls.WebParts;
 using Microsoft.SharePoint.WebControls;
-using WebPart = HarePoint.BusinessCards.BusinessCards;
+using WebPart = HarePoint.BusinessCards.WebPart;
 namespace HarePoint.BusinessCards
 {
     internal class EditorPart : System.Web.UI.WebControls.WebParts.EditorPart

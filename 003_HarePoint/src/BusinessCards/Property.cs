@@ -25,7 +25,7 @@ namespace HarePoint.BusinessCards
 
         public override string ToString()
         {
-            return string.Format("{0}:{1}({2})", PropertyType == PropertyType.AD ? "AD" : "SP", InternalName, Syntax);
+            return string.Format("{0}:{1}({2})", PropertyType == PropertyType.ActiveDirectory ? "AD" : "SP", InternalName, Syntax);
         }
 
         /// <summary>

@@ -2,9 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.DirectoryServices;
 using System.Linq;
-using HarePoint.Algorithms;
+using BelreTia.Algorithms;
 using Microsoft.SharePoint;
-using Iterator = HarePoint.Algorithms.Set<string>;
+using Iterator = BelreTia.Algorithms.Set<string>;
 using Newtonsoft.Json;
 
 

@@ -214,7 +214,7 @@ namespace HarePoint.BusinessCards
                 JsonConvert.SerializeObject(Settings.ActualIncludedList.Where(x => x.UnitType == UserUnitType.User).Select(x => x.Name.ToLower())),
                 JsonConvert.SerializeObject(Settings.ActualExcludedList.Where(x => x.UnitType == UserUnitType.User).Select(x => x.Name.ToLower())),
                 JsonConvert.SerializeObject(Settings.ActualSortOptions.Key),
-                Settings.ActualSortOptions.Direction == SearchDirection.AscendingOrder ? "true" : "false",
+                Settings.ActualSortOptions.Direction == SortDirection.Ascending ? "true" : "false",
                 JsonConvert.SerializeObject(Settings.ActualCardTemplate.Text),
                 JsonConvert.SerializeObject(Settings.ADProperties.ToDictionary(x => x.DisplayName)),
                 JsonConvert.SerializeObject(Settings.SPProperties.ToDictionary(x => x.DisplayName)),

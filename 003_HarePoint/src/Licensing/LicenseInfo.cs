@@ -139,7 +139,7 @@ namespace HarePoint.Licensing
                 return;
             }
             List<Bin> bins = Bin.GetAllBins(System.Reflection.Assembly.GetExecutingAssembly());
-            IEnumerable<aa<string, string>> b = keys.Distinct().Select(key => new z<string, Bin>(key, bins.FirstOrDefault(bin => bin.ContainsKey(key)))).Where(a => a.correctBin != null).Select(a => new aa<string, string>(a.key, a.correctBin.KeysType));
+            var b = keys.Distinct().Select(key => new { key, correctBin = bins.FirstOrDefault(bin => bin.ContainsKey(key)) }).Where(a => a.correctBin != null).Select(a => new { a.key, keyType = a.correctBin.KeysType });
             keys = b.Select(keyWithType => keyWithType.key).ToArray();
             IEnumerable<string> e = b.Select(keyWithType => keyWithType.keyType);
             IEnumerable<string> distinctSymbolKeyTypes = e.Where(s => s == "Trial" || s == "Limited" || s == "Server").Distinct();

@@ -11,6 +11,7 @@ using Microsoft.SharePoint.Workflow;
 using HarePoint.Diagnostics;
 using HarePoint.Extensions;
 using HarePoint.Licensing;
+using HarePoint.BusinessCards.Layouts;
 
 namespace HarePoint.PasswordChanger.Layouts
 {
@@ -103,7 +104,7 @@ namespace HarePoint.PasswordChanger.Layouts
                 // keep their layout.
                 lblMessageNotification.Text = lblMessageNotification.Text.Replace("\n", "<br />");
             }
-            if (settings.ExpirationNotification.CarbonCopy != CCType.None)
+            if (settings.ExpirationNotification.CarbonCopy != CarbonCopyType.None)
             {
                 lblCarbonCopyEmailsNotification.Text = "<b>" + settings.ExpirationNotification.CarbonCopy + ":</b>&nbsp" + string.Join("; ", settings.ExpirationNotification.CarbonCopyAddresses.ToArray());
             }
@@ -116,7 +117,7 @@ namespace HarePoint.PasswordChanger.Layouts
             {
                 lblMessageConfirmation.Text = lblMessageConfirmation.Text.Replace("\n", "<br />");
             }
-            if (settings.ChangeConfirmation.CarbonCopy != CCType.None)
+            if (settings.ChangeConfirmation.CarbonCopy != CarbonCopyType.None)
             {
                 lblCarbonCopyEmailsConfirmation.Text = "<b>" + settings.ChangeConfirmation.CarbonCopy + ":</b>&nbsp" + string.Join("; ", settings.ChangeConfirmation.CarbonCopyAddresses.ToArray());
             }
@@ -495,7 +496,7 @@ namespace HarePoint.PasswordChanger.Layouts
                     return;
                 }
 
-                if (user.Type == UserType.Unknown || user.IsAuthenticated() == false)
+                if (user.Type == UserType.Invalid || user.IsAuthenticated() == false)
                 {
                     validator.Text = string.Format(Globals.GetLocalizedString("ADCredentialsInvalid"), user.Domain, user.Name);
 

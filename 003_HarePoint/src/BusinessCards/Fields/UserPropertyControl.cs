@@ -4,8 +4,8 @@ namespace HarePoint.BusinessCards.Fields
     using System.Collections.Generic;
     using System.DirectoryServices.ActiveDirectory;
     using System.Web.UI.WebControls;
-    using HarePoint.Algorithms;
-    using HarePoint.Common;
+    using BelreTia.Algorithms;
+    using HarePoint.PasswordChanger;
     using HarePoint.Web.UI;
     using Microsoft.SharePoint;
     using Microsoft.SharePoint.WebControls;

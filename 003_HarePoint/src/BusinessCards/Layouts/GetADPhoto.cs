@@ -2,9 +2,9 @@ using System.Linq;
 using System.Web;
 using System.DirectoryServices;
 using Microsoft.SharePoint;
-using HarePoint.Common;
+using Common = HarePoint.PasswordChanger;
 using System.DirectoryServices.ActiveDirectory;
-using HarePoint.Algorithms;
+using BelreTia.Algorithms;
 using Newtonsoft.Json;
 using System.Text;
 

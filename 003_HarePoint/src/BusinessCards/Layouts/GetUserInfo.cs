@@ -3,7 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Web;
-using HarePoint.Common;
+using HarePoint.PasswordChanger;
 using HarePoint.Extensions;
 using Microsoft.SharePoint;
 using Newtonsoft.Json;
@@ -13,7 +13,7 @@ using System.Text;
 using System.Runtime.InteropServices;
 using System.DirectoryServices.ActiveDirectory;
 using System.Security;
-using HarePoint.Algorithms;
+using BelreTia.Algorithms;
 using Error = System.Tuple<string, string>;
 
 namespace HarePoint.BusinessCards.Layouts

@@ -1,6 +1,7 @@
 using System;
 using System.Drawing;
 using System.Web.UI.WebControls;
+using HarePoint.BusinessCards;
 
 namespace BelreTia.BusinessCards
 {

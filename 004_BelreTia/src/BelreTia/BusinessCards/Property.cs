@@ -49,7 +49,7 @@ namespace BelreTia.BusinessCards
         public override string ToString()
         {
             // Any PropertyType other than AD is shown as SP.
-            return string.Format("{0}:{1}({2})", PropertyType == PropertyType.AD ? "AD" : "SP", InternalName, Syntax);
+            return string.Format("{0}:{1}({2})", PropertyType == PropertyType.ActiveDirectory ? "AD" : "SP", InternalName, Syntax);
         }
 
         #region Equalitys

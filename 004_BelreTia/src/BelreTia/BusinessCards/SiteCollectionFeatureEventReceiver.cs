@@ -1,6 +1,6 @@
 using System;
 using System.Linq;
-using BelreTia.Extensions;
+using HarePoint.Extensions;
 using BelreTia.Diagnostics;
 
 namespace BelreTia.BusinessCards

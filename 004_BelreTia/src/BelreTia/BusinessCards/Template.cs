@@ -1,6 +1,7 @@
 using System;
 using System.Xml.Serialization;
 using Newtonsoft.Json;
+using HarePoint.BusinessCards;
 
 namespace BelreTia.BusinessCards
 {

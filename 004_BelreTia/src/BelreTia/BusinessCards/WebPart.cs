@@ -11,7 +11,7 @@ using System.Xml.Serialization;
 using Microsoft.SharePoint.WebControls;
 using Microsoft.SharePoint.WebPartPages;
 using BelreTia.Licensing;
-using BelreTia.Extensions;
+using HarePoint.Extensions;
 using Newtonsoft.Json;
 using BelreTia.BusinessCards.Layouts;
 
@@ -255,7 +255,7 @@ namespace BelreTia.BusinessCards
                     JsonConvert.SerializeObject(Settings.ActualIncludedList.Where(x => x.UnitType == UserUnitType.User).Select(x => x.Name.ToLower())),
                     JsonConvert.SerializeObject(Settings.ActualExcludedList.Where(x => x.UnitType == UserUnitType.User).Select(x => x.Name.ToLower())),
                     JsonConvert.SerializeObject(Settings.ActualSortOptions.Key),
-                    Settings.ActualSortOptions.Direction == SortOptions.Direction.Ascending ? "true" : "false",
+                    Settings.ActualSortOptions.Direction == SortDirection.Ascending ? "true" : "false",
                     JsonConvert.SerializeObject(Settings.ActualCardTemplate.Text),
                     JsonConvert.SerializeObject(Settings.ADProperties.ToDictionary(x => x.DisplayName)),
                     JsonConvert.SerializeObject(Settings.SPProperties.ToDictionary(x => x.DisplayName)),

@@ -3,7 +3,6 @@ using System.Linq;
 using System.Reflection;
 using System.Xml;
 using System.Xml.Serialization;
-using BelreTia.Localization;
 using Microsoft.SharePoint.Administration;
 using Microsoft.SharePoint;
 

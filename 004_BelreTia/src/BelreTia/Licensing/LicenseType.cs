@@ -1,5 +1,3 @@
-using BelreTia.HarepointServices;
-
 namespace BelreTia.Licensing
 {
     /// <summary>

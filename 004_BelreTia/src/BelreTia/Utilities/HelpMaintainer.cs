@@ -1,8 +1,7 @@
 using System;
 using System.Linq;
 using Microsoft.SharePoint;
-using BelreTia.Extensions;
-using BelreTia.Localization;
+using HarePoint.Extensions;
 
 namespace BelreTia.Utilities
 {

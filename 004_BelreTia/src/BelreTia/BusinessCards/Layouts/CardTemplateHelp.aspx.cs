@@ -1,4 +1,4 @@
-using BelreTia.Common;
+using HarePoint.PasswordChanger;
 
 namespace BelreTia.BusinessCards.Layouts
 {

@@ -11,12 +11,13 @@ using System.Web.UI;
 using System.Web.UI.HtmlControls;
 using System.Web.UI.WebControls;
 using System.Xml.Serialization;
-using BelreTia.Common;
-using BelreTia.Extensions;
+using HarePoint.PasswordChanger;
+using HarePoint.Extensions;
 using Microsoft.SharePoint.WebControls;
 using BelreTia.Web.UI;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.WebPartPages;
+using HarePoint.BusinessCards;
 
 namespace BelreTia.BusinessCards.Layouts
 {

@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 using System.Text;
 using System.Web;
-using BelreTia.Common;
+using HarePoint.PasswordChanger;
 using Microsoft.SharePoint;
 
 namespace BelreTia.BusinessCards.Layouts

@@ -9,12 +9,14 @@ using System.Web.UI.HtmlControls;
 using System.Web.UI.WebControls;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.WebControls;
-using BelreTia.Common;
+using HarePoint.PasswordChanger;
 using BelreTia.Diagnostics;
-using BelreTia.Extensions;
+using HarePoint.Extensions;
 using BelreTia.Web.UI;
 using BelreTia.Licensing;
 using Newtonsoft.Json;
+using HarePoint.BusinessCards;
+using HarePoint.BusinessCards.Layouts;
 
 namespace BelreTia.BusinessCards.Layouts
 {

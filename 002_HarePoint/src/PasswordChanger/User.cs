@@ -3,9 +3,9 @@ using System.DirectoryServices;
 using System.DirectoryServices.AccountManagement;
 using System.DirectoryServices.ActiveDirectory;
 using System.Security.Principal;
-using FenmeBex.Diagnostics;
+using HarePoint.Diagnostics;
 
-namespace FenmeBex.PasswordChanger {
+namespace HarePoint.PasswordChanger {
     /// <summary>
     /// Represents one account, either directory-domain or local-machine, given as DOMAIN\name.
     /// Directory entries, the account type and password policies are looked up lazily on first use
@@ -50,6 +50,7 @@ namespace FenmeBex.PasswordChanger {
                         Forest forest = Forest.GetCurrentForest();
 
                         // use root domain as default
+                        string userDomain = Domain;
                         Domain = forest.RootDomain.Name;
 
                         // query for any other domains in the forest
@@ -57,9 +58,9 @@ namespace FenmeBex.PasswordChanger {
                         try {
                             trusts = forest.RootDomain.GetAllTrustRelationships();
 
-                            if (forest.RootDomain.Name.StartsWith(Domain, StringComparison.InvariantCultureIgnoreCase)) Domain = forest.RootDomain.Name;
+                            if (forest.RootDomain.Name.StartsWith(userDomain, StringComparison.InvariantCultureIgnoreCase)) Domain = forest.RootDomain.Name;
                             for (int i = 0; i < trusts.Count; i++) {
-                                if (trusts[i].TargetName.StartsWith(Domain, StringComparison.InvariantCultureIgnoreCase)) Domain = trusts[i].TargetName;
+                                if (trusts[i].TargetName.StartsWith(userDomain, StringComparison.InvariantCultureIgnoreCase)) Domain = trusts[i].TargetName;
                             }
                         } catch (Exception) { }
 
@@ -188,7 +189,7 @@ namespace FenmeBex.PasswordChanger {
                 return _type.Value;
             }
         }
-        public bool IsSystem { get { return String.Equals(Domain, "NT AUTHORITY", StringComparison.InvariantCultureIgnoreCase) || String.Equals(Login, "SFENMEBEX\\system", StringComparison.InvariantCultureIgnoreCase); } }
+        public bool IsSystem { get { return String.Equals(Domain, "NT AUTHORITY", StringComparison.InvariantCultureIgnoreCase) || String.Equals(Login, "SHAREPOINT\\system", StringComparison.InvariantCultureIgnoreCase); } }
         public int MinPasswordLength { get { if (!_passwordPoliciesCached) CachePasswordPolicies(); return _minPasswordLength; } }
         public int PasswordHistoryLength { get { if (!_passwordPoliciesCached) CachePasswordPolicies(); return _passwordHistoryLength; } }
         public bool UsePasswordComplexity { get { if (!_passwordPoliciesCached) CachePasswordPolicies(); return _usePasswordComplexity; } }
@@ -358,7 +359,7 @@ namespace FenmeBex.PasswordChanger {
                         return context.ValidateCredentials(Name, Password);
                     }
                 } catch (Exception ex) {
-                    var log_os = new global::FenmeBex.Diagnostics.LogOS("FenmeBex Password Change", false);
+                    var log_os = new global::HarePoint.Diagnostics.LogOS(Globals.ProductTitle, false);
                     log_os.WriteError(String.Format("Credentials validation exception. Login: {0}.", Login), ex);
                 }
             }

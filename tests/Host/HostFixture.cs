@@ -1,0 +1,92 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using Xunit;
+
+namespace Tests.Host
+{
+    /// <summary>The host example (example/start) on a fresh run folder and free ports, shared by the tests
+    /// of the "Host" collection and stopped at their end.</summary>
+    public class HostFixture : IDisposable
+    {
+        static readonly string Repo = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../.."));
+        public readonly string Run = Path.Combine(Path.GetTempPath(), "host-" + Guid.NewGuid().ToString("N"));
+        readonly int port = FreePort();
+
+        public HostFixture()
+        {
+            Script("004", Run);
+            for (DateTime until = DateTime.Now.AddSeconds(60); Get("/", null).Status != 401; Thread.Sleep(500))
+                if (DateTime.Now > until)
+                {
+                    Script("stop", Run);
+                    throw new TimeoutException("The host does not answer; see " + Run);
+                }
+        }
+
+        public string FarmFile { get { return Path.Combine(Run, "farm.xml"); } }
+
+        static int FreePort()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            try { return ((IPEndPoint)listener.LocalEndpoint).Port; }
+            finally { listener.Stop(); }
+        }
+
+        void Script(params string[] args)
+        {
+            ProcessStartInfo start = new ProcessStartInfo("bash", "\"" + Path.Combine(Repo, "example/start") + "\" " + string.Join(" ", args)) { UseShellExecute = false, RedirectStandardOutput = true };
+            start.EnvironmentVariables["PORT"] = port.ToString();
+            start.EnvironmentVariables["FASTCGI_PORT"] = FreePort().ToString();
+            start.EnvironmentVariables["SMTP_PORT"] = FreePort().ToString();
+            using (Process p = Process.Start(start))
+            {
+                p.StandardOutput.ReadToEnd();
+                p.WaitForExit();
+            }
+        }
+
+        /// <summary>Sends the request as the user (Basic authentication, any password; null: none) with the form fields, if any (a POST).</summary>
+        public Response Get(string path, string user, string form = null)
+        {
+            HttpWebRequest request = (HttpWebRequest)WebRequest.Create("http://127.0.0.1:" + port + path);
+            request.Timeout = 120000;
+            if (user != null) request.Headers["Authorization"] = "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes(user + ":x"));
+            if (form != null)
+            {
+                request.Method = "POST";
+                request.ContentType = "application/x-www-form-urlencoded";
+                using (StreamWriter body = new StreamWriter(request.GetRequestStream())) body.Write(form);
+            }
+            try { return Response.Of((HttpWebResponse)request.GetResponse()); }
+            catch (WebException e) when (e.Response != null) { return Response.Of((HttpWebResponse)e.Response); }
+            catch (WebException) { return new Response(); }
+        }
+
+        public void Dispose()
+        {
+            Script("stop", Run);
+            try { Directory.Delete(Run, true); } catch (IOException) { }   // a server may still be closing its log
+        }
+
+        public class Response
+        {
+            public int Status;
+            public string Body = "";
+
+            internal static Response Of(HttpWebResponse r)
+            {
+                using (r) using (StreamReader reader = new StreamReader(r.GetResponseStream()))
+                    return new Response { Status = (int)r.StatusCode, Body = reader.ReadToEnd() };
+            }
+        }
+    }
+
+    [CollectionDefinition("Host")]
+    public class HostCollection : ICollectionFixture<HostFixture> { }
+}
