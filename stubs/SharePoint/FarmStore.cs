@@ -58,6 +58,12 @@ namespace Microsoft.SharePoint.Administration
         }
 
         public static string Attr(XElement e, string name) { return (string)e.Attribute(name); }
+
+        /// <summary>The object's Id attribute, or an ID made from the text that names it.</summary>
+        public static Guid IdOf(XElement e, string name)
+        {
+            return e.Attribute("Id") != null ? new Guid(Attr(e, "Id")) : new Guid(System.Security.Cryptography.MD5.Create().ComputeHash(System.Text.Encoding.UTF8.GetBytes(name)));
+        }
     }
 }
 

@@ -123,6 +123,8 @@ namespace Microsoft.SharePoint
             return item.File;
         }
 
+        public void Delete(string urlOfFile) { SPFolderCollection.Children(list, path, "0").First(i => string.Equals(i.Name, urlOfFile, StringComparison.OrdinalIgnoreCase)).Delete(); }
+
         public IEnumerator<SPFile> GetEnumerator() { return Files.GetEnumerator(); }
         IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
     }

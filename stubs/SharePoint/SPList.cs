@@ -348,7 +348,7 @@ namespace Microsoft.SharePoint
             set { Element.SetAttributeValue("DisplayName", value); }
         }
         /// <summary>The field's ID; a field defined without one gets an ID made from its name.</summary>
-        public Guid Id { get { return Element.Attribute("ID") == null ? new Guid(System.Security.Cryptography.MD5.Create().ComputeHash(System.Text.Encoding.UTF8.GetBytes(InternalName))) : new Guid(FarmStore.Attr(Element, "ID")); } }
+        public Guid Id { get { return Element.Attribute("ID") == null ? FarmStore.IdOf(Element, InternalName) : new Guid(FarmStore.Attr(Element, "ID")); } }
         public SPFieldType Type { get { return FarmStore.Attr(Element, "Type") == null ? SPFieldType.Text : (SPFieldType)Enum.Parse(typeof(SPFieldType), FarmStore.Attr(Element, "Type")); } }
 
         /// <summary>Saves a changed field, after the list's FieldUpdating receivers let it.</summary>

@@ -26,6 +26,17 @@ namespace Microsoft.SharePoint
 
         internal SPSite(XElement element) { Element = element; }
 
+        public SPSite(Guid id)
+        {
+            Element = FarmStore.Load().Root.Elements("WebApplication").Elements("Site").FirstOrDefault(s => new SPSite(s).ID == id);
+            if (Element == null) throw new FileNotFoundException(string.Format("The site with the id {0} could not be found.", id));
+        }
+
+        public Guid ID { get { return FarmStore.IdOf(Element, Url); } }
+
+        /// <summary>The root web and the webs below it.</summary>
+        public IEnumerable<SPWeb> AllWebs { get { return Element.Descendants("Web").Select(w => new SPWeb(this, w)).ToList(); } }
+
         internal static string Normalize(string url) { return url.Trim().TrimEnd('/').ToLowerInvariant(); }
 
         public string Url { get { return FarmStore.Attr(Element, "Url").TrimEnd('/'); } }
@@ -62,6 +73,14 @@ namespace Microsoft.SharePoint
 
         public string Url { get { return Site.Url; } }
 
+        public Guid ID { get { return FarmStore.IdOf(Element, Site.Url + "#" + Site.Element.Descendants("Web").ToList().IndexOf(Element)); } }
+
+        public string Title { get { return FarmStore.Attr(Element, "Title"); } }
+
+        public SPFeatureCollection Features { get { return new SPFeatureCollection(this, Element); } }
+
+        public SPGroupCollection SiteGroups { get { return new SPGroupCollection(Site.Element.Elements("Group").Select(g => new SPGroup(g))); } }
+
         public bool AllowUnsafeUpdates { get; set; }
 
         public CultureInfo UICulture { get { return CultureInfo.InvariantCulture; } }
@@ -84,14 +103,33 @@ namespace Microsoft.SharePoint
         /// <summary>The users of the site collection.</summary>
         public SPUserCollection SiteUsers { get { return new SPUserCollection(Site.Element.Elements("User").Select(u => new SPUser(this, u))); } }
 
-        /// <summary>The site collection's user information list: an item a user, with Name (the login) and IsActive.</summary>
+        static readonly string[] userInfoFields = { "Name:Text", "Title:Text", "EMail:Text", "IsActive:Boolean", "IsSiteAdmin:Boolean", "Department:Text", "JobTitle:Text", "MobilePhone:Text", "Notes:Note", "Picture:URL", "SipAddress:Text" };
+
+        /// <summary>
+        /// The site collection's user information list, kept in the root web: an item a site user
+        /// (the user's ID), with Name (the login), Title (the name), EMail, IsActive, and the user's
+        /// other attributes of the fields' names (Department, JobTitle, Picture, ...); a field added
+        /// to the list and the values written to its items stay in the farm.
+        /// </summary>
         public SPList SiteUserInfoList
         {
             get
             {
-                SPList list = new SPList(this, new XElement("List", new XAttribute("Title", "User Information List")));
-                foreach (SPUser u in SiteUsers) list.Items.Add(new Dictionary<string, object> { { "Name", u.LoginName }, { "IsActive", true } });
-                return list;
+                XElement root = Site.Element.Element("Web");
+                XElement list = root.Elements("List").FirstOrDefault(l => FarmStore.Attr(l, "Title") == "User Information List");
+                if (list == null)
+                    root.Add(list = new XElement("List", new XAttribute("Id", Guid.NewGuid()), new XAttribute("Title", "User Information List"), new XAttribute("Template", "UserInformation"),
+                        userInfoFields.Select(f => new XElement("Field", new XAttribute("Name", f.Split(':')[0]), new XAttribute("Type", f.Split(':')[1])))));
+                foreach (SPUser u in SiteUsers.Where(u => !list.Elements("Item").Any(i => (int)i.Attribute("Id") == u.ID)))
+                {
+                    var values = new Dictionary<string, string> { { "Name", u.LoginName }, { "Title", u.Name }, { "EMail", u.Email }, { "IsActive", "True" } };
+                    foreach (XAttribute a in u.Element.Attributes().Where(a => !values.ContainsKey(a.Name.LocalName) && list.Elements("Field").Any(f => FarmStore.Attr(f, "Name") == a.Name.LocalName)))
+                        values[a.Name.LocalName] = a.Value;
+                    string now = DateTime.Now.ToString("o", CultureInfo.InvariantCulture);
+                    list.Add(new XElement("Item", new XAttribute("Id", u.ID), new XAttribute("Created", now), new XAttribute("Modified", now),
+                        values.Select(v => new XElement("Value", new XAttribute("Name", v.Key), v.Value))));
+                }
+                return new SPList(this, list);
             }
         }
 
@@ -149,6 +187,16 @@ namespace Microsoft.SharePoint
         internal SPGroup(XElement element) { Element = element; }
 
         public string Name { get { return FarmStore.Attr(Element, "Name"); } }
+
+        /// <summary>The site users named by the group's Member elements.</summary>
+        public SPUserCollection Users
+        {
+            get
+            {
+                SPWeb web = new SPSite(Element.Parent).RootWeb;
+                return new SPUserCollection(web.SiteUsers.Where(u => Element.Elements("Member").Any(m => string.Equals(m.Value, u.LoginName, StringComparison.OrdinalIgnoreCase))));
+            }
+        }
     }
 
     /// <summary>A web's property bag: the web's Property elements; Update writes them back.</summary>

@@ -34,10 +34,12 @@ namespace Microsoft.SharePoint.WebControls
         public string Name { get; set; }
         public bool LoadAfterUI { get; set; }
         public bool Localizable { get; set; }
+        public bool OnDemand { get; set; }
 
+        /// <summary>A name that begins with '/' is the script's own path.</summary>
         protected override void Render(HtmlTextWriter writer)
         {
-            writer.Write("<script type=\"text/javascript\" src=\"/_layouts/{0}\"></script>", Name);
+            writer.Write("<script type=\"text/javascript\" src=\"{0}\"></script>", Name.StartsWith("/") ? Name : "/_layouts/" + Name);
         }
     }
 
@@ -127,5 +129,20 @@ namespace Microsoft.SharePoint.WebControls
         public int Sequence { get; set; }
         public string ClientOnClickScript { get; set; }
         public string ClientOnClickNavigateUrl { get; set; }
+
+        /// <summary>The menu entry: a link with its image and text that runs the script or goes to the URL.</summary>
+        protected override void Render(HtmlTextWriter writer)
+        {
+            writer.AddAttribute(HtmlTextWriterAttribute.Href, ClientOnClickNavigateUrl ?? "#");
+            if (ClientOnClickScript != null) writer.AddAttribute(HtmlTextWriterAttribute.Onclick, ClientOnClickScript + " return false;");
+            writer.AddAttribute(HtmlTextWriterAttribute.Title, Description);
+            writer.RenderBeginTag(HtmlTextWriterTag.A);
+            writer.AddAttribute(HtmlTextWriterAttribute.Src, ImageUrl);
+            writer.AddAttribute(HtmlTextWriterAttribute.Alt, "");
+            writer.RenderBeginTag(HtmlTextWriterTag.Img);
+            writer.RenderEndTag();
+            writer.WriteEncodedText(Text);
+            writer.RenderEndTag();
+        }
     }
 }

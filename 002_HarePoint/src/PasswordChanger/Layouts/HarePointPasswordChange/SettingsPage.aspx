@@ -81,7 +81,7 @@
 <p><asp:RadioButton ID="radioSMTPDefaultCredentials" runat="server" GroupName="smtp" Text="Default credentials" />
     <asp:RadioButton ID="radioSMTPCustomCredentials" runat="server" GroupName="smtp" Text="User name" />
     <asp:TextBox ID="txtSMTPUserName" runat="server" /> Password: <asp:TextBox ID="txtSMTPPassword" runat="server" TextMode="Password" /></p>
-<p><asp:Button runat="server" Text="Send a test message" OnClick="cmdSendTestEmail_Click" CausesValidation="false" /> <asp:Label ID="lblSendingResult" runat="server" /></p>
+<p><asp:Button ID="cmdSendTestEmail" runat="server" Text="Send a test message" OnClick="cmdSendTestEmail_Click" CausesValidation="false" /> <asp:Label ID="lblSendingResult" runat="server" /></p>
 
 <h2>Other</h2>
 <p><asp:CheckBox ID="chkDisableDebug" runat="server" Text="Do not write debug messages to the event log" /></p>
