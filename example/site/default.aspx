@@ -7,7 +7,7 @@
 <%-- The site's home page: the web parts and the menu item are added to the form. --%>
 <!DOCTYPE html>
 <html>
-<head><title><%: SPContext.Current.Site.Url %></title><script type="text/javascript" src="/_layouts/sp.ui.dialog.js"></script></head>
+<head><SharePoint:DelegateControl runat="server" ControlId="AdditionalPageHead" /><title><%: SPContext.Current.Site.Url %></title><script type="text/javascript" src="/_layouts/sp.ui.dialog.js"></script></head>
 <body>
 <form runat="server">
 <p><%: SPContext.Current.Site.Url %> &middot; signed in as <%: SPContext.Current.Web.CurrentUser.Name %> (<%: SPContext.Current.Web.CurrentUser.LoginName %>)
@@ -18,6 +18,14 @@
 <ExpirationWarning:WebPart runat="server" ID="ExpirationWarning" />
 <ChangePassword:WebPart runat="server" ID="ChangePassword" />
 </WebPartPages:WebPartZone>
+<%-- The business cards web part of 004 when it is deployed (003's names System.Web's web part manager, which Mono lacks). --%>
+<script runat="server">
+void Page_Init(object sender, EventArgs e)
+{
+    Type cards = Type.GetType("BelreTia.BusinessCards.WebPart, BelreTia.BusinessCards");
+    if (cards != null) { Control part = (Control)Activator.CreateInstance(cards); part.ID = "BusinessCards"; Main.Controls.Add(part); }
+}
+</script>
 </form>
 </body>
 </html>

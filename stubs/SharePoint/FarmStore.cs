@@ -41,6 +41,7 @@ namespace Microsoft.SharePoint.Administration
                 if (cached == null || cachedPath != path || cachedTime != time)
                 {
                     cached = XDocument.Load(path);
+                    cached.AddAnnotation(path);
                     cachedPath = path;
                     cachedTime = time;
                 }
@@ -48,12 +49,16 @@ namespace Microsoft.SharePoint.Administration
             }
         }
 
+        /// <summary>Writes the document back to the file it came from, in one step, so readers never see half of it.</summary>
         public static void Save(XNode node)
         {
             lock (typeof(FarmStore))
             {
-                node.Document.Save(FilePath);
-                if (node.Document == cached) cachedTime = File.GetLastWriteTimeUtc(FilePath);
+                string path = node.Document.Annotation<string>() ?? FilePath, temporary = path + "." + Guid.NewGuid().ToString("N");
+                node.Document.Save(temporary);
+                if (File.Exists(path)) File.Replace(temporary, path, null);
+                else File.Move(temporary, path);
+                if (node.Document == cached) cachedTime = File.GetLastWriteTimeUtc(path);
             }
         }
 

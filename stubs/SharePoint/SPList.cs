@@ -116,8 +116,8 @@ namespace Microsoft.SharePoint
             set { Element.SetAttributeValue("AllowDeletion", value); }
         }
 
-        /// <summary>The list's default view page, server-relative.</summary>
-        public string DefaultViewUrl { get { return new Uri(ParentWeb.Url).AbsolutePath.TrimEnd('/') + "/Lists/" + Title.Replace(" ", "") + "/AllItems.aspx"; } }
+        /// <summary>The list's default view page, server-relative (the stand-in's list page, Host/ListForm.aspx).</summary>
+        public string DefaultViewUrl { get { return new Uri(ParentWeb.Url).AbsolutePath.TrimEnd('/') + "/_layouts/ListForm.aspx?List=" + ID; } }
 
         public SPListItemCollection Items { get { return new SPListItemCollection(this); } }
         public SPListItemCollection GetItems(SPQuery query) { return new SPListItemCollection(this, query); }
@@ -321,7 +321,7 @@ namespace Microsoft.SharePoint
         }
 
         /// <summary>The list's field of that name (as a field type's class is made for it).</summary>
-        public SPField(SPFieldCollection fields, string fieldName) : this(fields.List, fields[fieldName].Element) { }
+        public SPField(SPFieldCollection fields, string fieldName) : this(fields.List, fields.List.Element.Elements("Field").First(f => FarmStore.Attr(f, "Name") == fieldName)) { }
 
         /// <summary>A new field of that type, not yet in the list.</summary>
         public SPField(SPFieldCollection fields, string typeName, string displayName)
@@ -349,7 +349,15 @@ namespace Microsoft.SharePoint
         }
         /// <summary>The field's ID; a field defined without one gets an ID made from its name.</summary>
         public Guid Id { get { return Element.Attribute("ID") == null ? FarmStore.IdOf(Element, InternalName) : new Guid(FarmStore.Attr(Element, "ID")); } }
-        public SPFieldType Type { get { return FarmStore.Attr(Element, "Type") == null ? SPFieldType.Text : (SPFieldType)Enum.Parse(typeof(SPFieldType), FarmStore.Attr(Element, "Type")); } }
+        /// <summary>The field's type; a field of a custom field type gives Invalid.</summary>
+        public SPFieldType Type
+        {
+            get
+            {
+                SPFieldType type;
+                return FarmStore.Attr(Element, "Type") == null ? SPFieldType.Text : Enum.TryParse(FarmStore.Attr(Element, "Type"), out type) ? type : SPFieldType.Invalid;
+            }
+        }
 
         /// <summary>Saves a changed field, after the list's FieldUpdating receivers let it.</summary>
         public void Update()
@@ -372,7 +380,10 @@ namespace Microsoft.SharePoint
                 case "User": return new SPFieldUser(list, element);
                 case "DateTime": return new SPFieldDateTime(list, element);
                 case "URL": return new SPFieldUrl(list, element);
-                default: return new SPField(list, element);
+                default:
+                    SPField field = new SPField(list, element);
+                    if (field.Type != SPFieldType.Invalid) return field;
+                    return (SPField)Activator.CreateInstance(SPFieldTypeDefinitions.ClassOf(FarmStore.Attr(element, "Type")), new SPFieldCollection(list), field.InternalName);
             }
         }
     }

@@ -16,6 +16,8 @@ namespace Tests.Host
         static readonly string Repo = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../.."));
         public readonly string Run = Path.Combine(Path.GetTempPath(), "host-" + Guid.NewGuid().ToString("N"));
         readonly int port = FreePort();
+        /// <summary>The port of the host's SMTP server (its mails go to Run/mail.log).</summary>
+        public readonly int SmtpPort = FreePort();
 
         public HostFixture()
         {
@@ -43,7 +45,7 @@ namespace Tests.Host
             ProcessStartInfo start = new ProcessStartInfo("bash", "\"" + Path.Combine(Repo, "example/start") + "\" " + string.Join(" ", args)) { UseShellExecute = false, RedirectStandardOutput = true };
             start.EnvironmentVariables["PORT"] = port.ToString();
             start.EnvironmentVariables["FASTCGI_PORT"] = FreePort().ToString();
-            start.EnvironmentVariables["SMTP_PORT"] = FreePort().ToString();
+            start.EnvironmentVariables["SMTP_PORT"] = SmtpPort.ToString();
             using (Process p = Process.Start(start))
             {
                 p.StandardOutput.ReadToEnd();
@@ -56,6 +58,7 @@ namespace Tests.Host
         {
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create("http://127.0.0.1:" + port + path);
             request.Timeout = 120000;
+            request.AllowAutoRedirect = false;   // the farm's URLs name port 8080, not the host's
             if (user != null) request.Headers["Authorization"] = "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes(user + ":x"));
             if (form != null)
             {
