@@ -1,9 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Xunit;
 
@@ -69,6 +72,30 @@ namespace Tests.Host
             try { return Response.Of((HttpWebResponse)request.GetResponse()); }
             catch (WebException e) when (e.Response != null) { return Response.Of((HttpWebResponse)e.Response); }
             catch (WebException) { return new Response(); }
+        }
+
+        /// <summary>The value of an attribute of an HTML tag, null when the tag has none.</summary>
+        public static string Attr(string tag, string name)
+        {
+            Match m = Regex.Match(tag, "\\s" + name + "=\"([^\"]*)\"");
+            return m.Success ? WebUtility.HtmlDecode(m.Groups[1].Value) : null;
+        }
+
+        /// <summary>Posts the page's form back as a browser does, with its fields as shown changed by "name=value" ones.</summary>
+        public Response Post(string path, string user, params string[] changes)
+        {
+            string page = Get(path, user).Body;
+            var fields = new Dictionary<string, string>();
+            foreach (Match m in Regex.Matches(page, "<input([^>]*)>"))
+            {
+                string name = Attr(m.Value, "name"), type = Attr(m.Value, "type");
+                if (name != null && type != "submit" && (type != "checkbox" && type != "radio" || m.Value.Contains("checked")))
+                    fields[name] = Attr(m.Value, "value") ?? (type == "checkbox" ? "on" : "");
+            }
+            foreach (Match m in Regex.Matches(page, "<textarea[^>]*name=\"([^\"]*)\"[^>]*>\r?\n?(.*?)</textarea>", RegexOptions.Singleline))
+                fields[m.Groups[1].Value] = WebUtility.HtmlDecode(m.Groups[2].Value);
+            foreach (string change in changes) fields[change.Split('=')[0]] = change.Substring(change.IndexOf('=') + 1);
+            return Get(path, user, string.Join("&", fields.Select(f => WebUtility.UrlEncode(f.Key) + "=" + WebUtility.UrlEncode(f.Value))));
         }
 
         public void Dispose()

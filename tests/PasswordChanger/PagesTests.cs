@@ -1,8 +1,5 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
-using System.Linq;
-using System.Net;
 using System.Text.RegularExpressions;
 using HarePoint.PasswordChanger;
 using Tests.Host;
@@ -26,38 +23,15 @@ namespace Tests.PasswordChanger
                 host.Get(features, Alice, "activate=" + Globals.FeatureId);
         }
 
-        static string Attr(string tag, string name)
-        {
-            Match m = Regex.Match(tag, "\\s" + name + "=\"([^\"]*)\"");
-            return m.Success ? WebUtility.HtmlDecode(m.Groups[1].Value) : null;
-        }
-
-        static string Value(string page, string name) { return Attr(Regex.Match(page, "<input[^>]*name=\"" + name + "\"[^>]*>").Value, "value"); }
-
-        /// <summary>Posts the page's form back as a browser does, with its fields as shown changed by "name=value" ones.</summary>
-        HostFixture.Response Post(string path, string user, params string[] changes)
-        {
-            string page = host.Get(path, user).Body;
-            var fields = new Dictionary<string, string>();
-            foreach (Match m in Regex.Matches(page, "<input([^>]*)>"))
-            {
-                string name = Attr(m.Value, "name"), type = Attr(m.Value, "type");
-                if (name != null && type != "submit" && (type != "checkbox" && type != "radio" || m.Value.Contains("checked")))
-                    fields[name] = Attr(m.Value, "value") ?? (type == "checkbox" ? "on" : "");
-            }
-            foreach (Match m in Regex.Matches(page, "<textarea[^>]*name=\"([^\"]*)\"[^>]*>\r?\n?(.*?)</textarea>", RegexOptions.Singleline))
-                fields[m.Groups[1].Value] = WebUtility.HtmlDecode(m.Groups[2].Value);
-            foreach (string change in changes) fields[change.Split('=')[0]] = change.Substring(change.IndexOf('=') + 1);
-            return host.Get(path, user, string.Join("&", fields.Select(f => WebUtility.UrlEncode(f.Key) + "=" + WebUtility.UrlEncode(f.Value))));
-        }
+        static string Value(string page, string name) { return HostFixture.Attr(Regex.Match(page, "<input[^>]*name=\"" + name + "\"[^>]*>").Value, "value"); }
 
         [Fact]
         public void SettingsPageShowsTheTrialToAnAdministratorAndSaveStoresWhatCancelLeaves()
         {
             Assert.Equal(403, host.Get(Settings, Bob).Status);
             Assert.Contains("Version 1.6.3726.601</span> <span id=\"lblTrialStatus\">Trial period: 30 days left.", host.Get(Settings, Alice).Body);
-            Assert.Equal(302, Post(Settings, Alice, "txtPopupTitle=Passwords", "cmdSave=Save").Status);
-            Assert.Equal(302, Post(Settings, Alice, "txtPopupTitle=Other", "cmdCancel=Cancel").Status);
+            Assert.Equal(302, host.Post(Settings, Alice, "txtPopupTitle=Passwords", "cmdSave=Save").Status);
+            Assert.Equal(302, host.Post(Settings, Alice, "txtPopupTitle=Other", "cmdCancel=Cancel").Status);
             Assert.Equal("Passwords", Value(host.Get(Settings, Alice).Body, "txtPopupTitle"));
         }
 
@@ -65,26 +39,26 @@ namespace Tests.PasswordChanger
         public void TestMessageGoesThroughTheTypedServerAndAnEmptyProfileAddressIsShownInRed()
         {
             string[] server = { "cmdSendTestEmail=x", "txtSMTPDomainName=127.0.0.1", "txtSMTPPort=" + host.SmtpPort, "txtSMTPSenderAddress=portal@contoso.local", "smtp=radioSMTPCustomCredentials" };
-            Assert.Contains("color:Green;\">The test message has been sent.", Post(Settings, Alice, server).Body);
+            Assert.Contains("color:Green;\">The test message has been sent.", host.Post(Settings, Alice, server).Body);
             string mail = File.ReadAllText(Path.Combine(host.Run, "mail.log"));
             Assert.Contains("To: alice@contoso.local", mail);
             Assert.Contains("Subject: Test message", mail);
 
             string farm = File.ReadAllText(host.FarmFile);
             File.WriteAllText(host.FarmFile, farm.Replace("Email=\"alice@contoso.local\" IsSiteAdmin", "Email=\"\" IsSiteAdmin"));
-            try { Assert.Contains("color:Red;\">Can not send test e-mail: an e-mail address in your SharePoint profile is empty.", Post(Settings, Alice, server).Body); }
+            try { Assert.Contains("color:Red;\">Can not send test e-mail: an e-mail address in your SharePoint profile is empty.", host.Post(Settings, Alice, server).Body); }
             finally { File.WriteAllText(host.FarmFile, farm); }
         }
 
         [Fact]
         public void MenuButtonShowsTheMenuItemWhichFollowsTheUrlTypeAndTheFilter()
         {
-            Assert.Equal(302, Post(Settings, Alice, "cmdShowHideIcon=x").Status);
+            Assert.Equal(302, host.Post(Settings, Alice, "cmdShowHideIcon=x").Status);
             try
             {
                 Assert.Equal("Hide from the user menu", Value(host.Get(Settings, Alice).Body, "cmdShowHideIcon"));
                 Assert.Contains("onclick=\"SP.SOD.executeFunc(&#39;sp.ui.dialog.js&#39;", host.Get("/", Bob).Body);
-                Post(Settings, Alice, "action=radioPersonalActionRelativeUrl", "txtPersonalActionUrl=/pages/password.aspx", "filter=radioIncludeFilter", @"usersEditor=CONTOSO\alice", "cmdSave=Save");
+                host.Post(Settings, Alice, "action=radioPersonalActionRelativeUrl", "txtPersonalActionUrl=/pages/password.aspx", "filter=radioIncludeFilter", @"usersEditor=CONTOSO\alice", "cmdSave=Save");
                 Assert.Contains("<a href=\"http://localhost:8080/pages/password.aspx\"", host.Get("/", Alice).Body);
                 string bobsHome = host.Get("/", Bob).Body;
                 Assert.DoesNotContain("Change Password</a>", bobsHome);
@@ -92,8 +66,8 @@ namespace Tests.PasswordChanger
             }
             finally
             {
-                Post(Settings, Alice, "action=radioPersonalActionDefaultUrl", "filter=radioExcludeFilter", "usersEditor=", "cmdSave=Save");
-                Post(Settings, Alice, "cmdShowHideIcon=x");
+                host.Post(Settings, Alice, "action=radioPersonalActionDefaultUrl", "filter=radioExcludeFilter", "usersEditor=", "cmdSave=Save");
+                host.Post(Settings, Alice, "cmdShowHideIcon=x");
             }
             Assert.Equal("Show in the user menu", Value(host.Get(Settings, Alice).Body, "cmdShowHideIcon"));
         }
@@ -111,7 +85,7 @@ namespace Tests.PasswordChanger
         [Fact]
         public void EmailSettingsPageSplitsTheCopyAddressesStoresThemAndHandsThemBack()
         {
-            HostFixture.Response r = Post("/_layouts/15/HarePointPasswordChange/EmailSettingsPage.aspx?requestType=Confirmation", Alice,
+            HostFixture.Response r = host.Post("/_layouts/15/HarePointPasswordChange/EmailSettingsPage.aspx?requestType=Confirmation", Alice,
                 "chkCCorBCC=on", "cc=radioBCC", "txtAdminEmails=a@x.test, b@x.test;c@x.test  d@x.test", "cmdOK=OK");
             Assert.Contains("carbonCopyType: 'BCC',\n                        adminEmails: 'a@x.test, b@x.test, c@x.test, d@x.test'", r.Body);
             Assert.Contains("<b>BCC:</b>&nbspa@x.test; b@x.test; c@x.test; d@x.test", host.Get(Settings, Alice).Body);
@@ -125,9 +99,9 @@ namespace Tests.PasswordChanger
                 File.WriteAllText(directory, File.ReadAllText(directory).Replace("</Directory>",
                     "<Machine name=\"" + Environment.MachineName + "\"><user Name=\"admin\" password=\"Admin#Pass1\" UserFlags=\"513\" /></Machine></Directory>"));
             Assert.Contains("color:Red;\">A local machine account cannot be used: enter a directory account.</span>",
-                Post(Settings, Alice, "txtADUsername=" + Environment.MachineName + "\\admin", "txtADPassword=Admin#Pass1", "cmdSave=Save").Body);
+                host.Post(Settings, Alice, "txtADUsername=" + Environment.MachineName + "\\admin", "txtADPassword=Admin#Pass1", "cmdSave=Save").Body);
             Assert.Contains("color:Red;\">The account contoso.local\\bob cannot sign in to the directory: check the user name and password.</span>",
-                Post(Settings, Alice, @"txtADUsername=CONTOSO\bob", "txtADPassword=wrong", "cmdSave=Save").Body);
+                host.Post(Settings, Alice, @"txtADUsername=CONTOSO\bob", "txtADPassword=wrong", "cmdSave=Save").Body);
             Assert.Null(Value(host.Get(Settings, Alice).Body, "txtADUsername"));
         }
 
@@ -135,7 +109,7 @@ namespace Tests.PasswordChanger
         public void LicenceKeysThatAreNotValidAreListedAndNotStored()
         {
             Assert.Contains("<span id=\"lblChangesOfLicense\">key AAAA-1111 is not valid, key BBBB is not valid.</span>",
-                Post(Settings, Alice, "txtLicenseKeys=AAAA-1111; BBBB", "cmdSave=Save").Body);
+                host.Post(Settings, Alice, "txtLicenseKeys=AAAA-1111; BBBB", "cmdSave=Save").Body);
             Assert.Null(Value(host.Get(Settings, Alice).Body, "txtLicenseKeys"));
         }
     }

@@ -41,7 +41,7 @@ namespace Microsoft.SharePoint.ApplicationPages
                 form.Controls.Add(control);
                 controls[field.InternalName] = control;
             }
-            Button save = new Button { Text = "Save" };
+            Button save = new Button { ID = "save", Text = "Save" };
             save.Click += Save;
             form.Controls.Add(save);
         }
