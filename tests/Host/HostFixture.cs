@@ -22,9 +22,12 @@ namespace Tests.Host
         /// <summary>The port of the host's SMTP server (its mails go to Run/mail.log).</summary>
         public readonly int SmtpPort = FreePort();
 
-        public HostFixture()
+        public HostFixture() : this("004") { }
+
+        /// <summary>The host with 002 and that part (003 or 004) deployed.</summary>
+        protected HostFixture(string part)
         {
-            Script("004", Run);
+            Script(part, Run);
             for (DateTime until = DateTime.Now.AddSeconds(60); Get("/", null).Status != 401; Thread.Sleep(500))
                 if (DateTime.Now > until)
                 {
