@@ -31,14 +31,11 @@ namespace Tests.BusinessCards
             Activate(SiteCollectionFeature);
         }
 
-        void Activate(string feature)
-        {
-            if (!host.Get(Features, Bob).Body.Contains("\"deactivate\" value=\"" + feature)) host.Get(Features, Bob, "activate=" + feature);
-        }
+        void Activate(string feature) { host.Activate(Site, Bob, feature); }
 
-        XElement RootWeb { get { return XDocument.Load(host.FarmFile).Descendants("Site").Single(s => (string)s.Attribute("Url") == "http://localhost:8080" + Site).Element("Web"); } }
+        XElement RootWeb { get { return host.RootWeb(Site); } }
 
-        XElement List(string title) { return RootWeb.Elements("List").SingleOrDefault(l => (string)l.Attribute("Title") == title); }
+        XElement List(string title) { return host.List(Site, title); }
 
         string Stored(string key) { return (string)RootWeb.Elements("Property").Single(p => (string)p.Attribute("Key") == key).Attribute("Value"); }
 

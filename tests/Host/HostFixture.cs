@@ -8,6 +8,7 @@ using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
+using System.Xml.Linq;
 using Xunit;
 
 namespace Tests.Host
@@ -76,6 +77,19 @@ namespace Tests.Host
             catch (WebException e) when (e.Response != null) { return Response.Of((HttpWebResponse)e.Response); }
             catch (WebException) { return new Response(); }
         }
+
+        /// <summary>Activates a feature on the site collection at that path ("" the root) through the features page, unless it is active.</summary>
+        public void Activate(string site, string user, string feature)
+        {
+            string page = site + "/_layouts/15/ManageFeatures.aspx";
+            if (!Get(page, user).Body.Contains("\"deactivate\" value=\"" + feature)) Get(page, user, "activate=" + feature);
+        }
+
+        /// <summary>The root web of the site collection at that path, as the farm file holds it now.</summary>
+        public XElement RootWeb(string site) { return XDocument.Load(FarmFile).Descendants("Site").Single(s => (string)s.Attribute("Url") == "http://localhost:8080" + site).Element("Web"); }
+
+        /// <summary>A list of that root web, null when it has none.</summary>
+        public XElement List(string site, string title) { return RootWeb(site).Elements("List").SingleOrDefault(l => (string)l.Attribute("Title") == title); }
 
         /// <summary>The value of an attribute of an HTML tag, null when the tag has none.</summary>
         public static string Attr(string tag, string name)

@@ -18,9 +18,7 @@ namespace Tests.PasswordChanger
         public PagesTests(HostFixture host)
         {
             this.host = host;
-            const string features = "/_layouts/15/ManageFeatures.aspx";
-            if (!host.Get(features, Alice).Body.Contains("name=\"deactivate\" value=\"" + Globals.FeatureId))
-                host.Get(features, Alice, "activate=" + Globals.FeatureId);
+            host.Activate("", Alice, Globals.FeatureId.ToString());
         }
 
         static string Value(string page, string name) { return HostFixture.Attr(Regex.Match(page, "<input[^>]*name=\"" + name + "\"[^>]*>").Value, "value"); }
