@@ -7,7 +7,7 @@
 <%-- The site's home page: the web parts and the menu item are added to the form. --%>
 <!DOCTYPE html>
 <html>
-<head><SharePoint:DelegateControl runat="server" ControlId="AdditionalPageHead" /><title><%: SPContext.Current.Site.Url %></title><script type="text/javascript" src="/_layouts/sp.ui.dialog.js"></script></head>
+<head><SharePoint:DelegateControl runat="server" ControlId="AdditionalPageHead" /><title><%: SPContext.Current.Site.Url %></title><script type="text/javascript" src="/_layouts/sp.ui.dialog.js"></script><script type="text/javascript" src="/_layouts/imnrc.js"></script></head>
 <body>
 <form runat="server">
 <p><%: SPContext.Current.Site.Url %> &middot; signed in as <%: SPContext.Current.Web.CurrentUser.Name %> (<%: SPContext.Current.Web.CurrentUser.LoginName %>)

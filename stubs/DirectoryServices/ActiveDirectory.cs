@@ -15,13 +15,11 @@ namespace System.DirectoryServices.ActiveDirectory
 
         public DirectoryContext(DirectoryContextType contextType, string name, string username, string password)
         {
-            ContextType = contextType;
             Name = name;
             UserName = username;
             Password = password;
         }
 
-        public DirectoryContextType ContextType { get; private set; }
         public string Name { get; private set; }
         public string UserName { get; private set; }
         internal string Password { get; private set; }
@@ -79,7 +77,7 @@ namespace System.DirectoryServices.ActiveDirectory
         public TrustRelationshipInformationCollection GetAllTrustRelationships()
         {
             return new TrustRelationshipInformationCollection(element.Document.Root.Elements("Domain").Where(d => d != element)
-                .Select(d => new TrustRelationshipInformation(Name, (string)d.Attribute("dns") ?? DirectoryStore.NameOf(d))).ToList());
+                .Select(d => new TrustRelationshipInformation((string)d.Attribute("dns") ?? DirectoryStore.NameOf(d))).ToList());
         }
 
         public DirectoryEntry GetDirectoryEntry()
@@ -92,13 +90,8 @@ namespace System.DirectoryServices.ActiveDirectory
 
     public class TrustRelationshipInformation
     {
-        internal TrustRelationshipInformation(string source, string target)
-        {
-            SourceName = source;
-            TargetName = target;
-        }
+        internal TrustRelationshipInformation(string target) { TargetName = target; }
 
-        public string SourceName { get; private set; }
         public string TargetName { get; private set; }
     }
 

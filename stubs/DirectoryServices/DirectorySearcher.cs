@@ -42,9 +42,10 @@ namespace System.DirectoryServices
         public string AttributeScopeQuery { get; set; }
         public StringCollection PropertiesToLoad { get; private set; }
 
+        /// <summary>Binds the root with its credentials (a bad one throws), then searches below it.</summary>
         public SearchResultCollection FindAll()
         {
-            XElement root = SearchRoot.Node;
+            XElement root = (XElement)SearchRoot.NativeObject;
             IEnumerable<XElement> scope = SearchScope == SearchScope.Base ? new[] { root }
                 : SearchScope == SearchScope.OneLevel ? root.Elements() : new[] { root }.Concat(root.Descendants().Where(d => d.Parent.Name == "Domain" || d.Parent.Name == "Machine"));
             if (!string.IsNullOrEmpty(AttributeScopeQuery))

@@ -18,7 +18,7 @@ namespace Microsoft.SharePoint
             Site = new SPSite(RequestUrl(http));
             Web = Site.OpenWeb();
             Web.CurrentUser = Web.SiteUsers.FirstOrDefault(u => u.LoginName == http.User.Identity.Name);
-            FormContext = new SPFormContext();
+            FormContext = new SPFormContext(http.Request.QueryString["ControlMode"]);
         }
 
         /// <summary>The context of the current web request (null outside one).</summary>
@@ -45,7 +45,14 @@ namespace Microsoft.SharePoint
 
     public class SPFormContext
     {
-        public SPControlMode FormMode { get { return SPControlMode.Display; } }
+        /// <summary>The mode the request asks for (ControlMode=Edit or New); Display when it names none.</summary>
+        internal SPFormContext(string controlMode)
+        {
+            SPControlMode mode;
+            FormMode = Enum.TryParse(controlMode, true, out mode) ? mode : SPControlMode.Display;
+        }
+
+        public SPControlMode FormMode { get; private set; }
     }
 }
 
@@ -60,7 +67,21 @@ namespace Microsoft.SharePoint.ApplicationRuntime
     /// serves a site collection's URLs (/sites/hr/...) from the one site folder.</summary>
     public class SPRequestModule : IHttpModule
     {
-        public void Init(HttpApplication app) { app.AuthenticateRequest += (s, e) => Authenticate(app.Context); }
+        public void Init(HttpApplication app)
+        {
+            app.AuthenticateRequest += (s, e) => Authenticate(app.Context);
+            app.PreRequestHandlerExecute += (s, e) => KeepClientPath(app.Context);
+        }
+
+        /// <summary>Mono's form posts to the rewritten path whatever RewritePath is told, so a page's form
+        /// gets the URL the client asked for (/sites/hr/...).</summary>
+        static void KeepClientPath(HttpContext http)
+        {
+            var page = http.Handler as System.Web.UI.Page;
+            string url = http.Request.RawUrl;
+            if (page != null && url.Split('?')[0] != http.Request.Path)
+                page.PreRenderComplete += (s, e) => { if (page.Form != null) page.Form.Attributes["action"] = url; };
+        }
 
         static void Authenticate(HttpContext http)
         {
@@ -75,7 +96,7 @@ namespace Microsoft.SharePoint.ApplicationRuntime
             http.User = new GenericPrincipal(new GenericIdentity(user.LoginName, "Basic"), new string[0]);
             string rest = http.Request.Path.Substring(new Uri(site.Url).AbsolutePath.TrimEnd('/').Length);
             if (rest.Trim('/') == "") rest = "/default.aspx";
-            if (rest != http.Request.Path) http.RewritePath(rest, null, http.Request.QueryString.ToString());
+            if (rest != http.Request.Path) http.RewritePath(rest, null, http.Request.QueryString.ToString(), false);
         }
 
         static void Refuse(HttpContext http, int status, string authenticate)

@@ -210,7 +210,6 @@ namespace Microsoft.SharePoint
         }
 
         public int ID { get { return Element == null ? 0 : (int)Element.Attribute("Id"); } }
-        public SPList ParentList { get { return list; } }
         public SPFieldCollection Fields { get { return list.Fields; } }
         public string Name { get { return Convert.ToString(this["Name"]); } }
         public SPFile File { get { return new SPFile(this); } }
@@ -407,11 +406,9 @@ namespace Microsoft.SharePoint
             this.web = web;
             int separator = fieldValue.IndexOf(";#", StringComparison.Ordinal);
             LookupId = int.Parse(separator < 0 ? fieldValue : fieldValue.Substring(0, separator), CultureInfo.InvariantCulture);
-            LookupValue = separator < 0 ? "" : fieldValue.Substring(separator + 2);
         }
 
         public int LookupId { get; private set; }
-        public string LookupValue { get; private set; }
         public SPUser User { get { return web.SiteUsers.FirstOrDefault(u => u.ID == LookupId); } }
     }
 
@@ -451,8 +448,6 @@ namespace Microsoft.SharePoint
         }
 
         public SPField this[Guid id] { get { return Fields.First(f => f.Id == id); } }
-
-        public bool ContainsField(string name) { return Fields.Any(f => f.InternalName == name || f.Title == name); }
 
         /// <summary>Adds a field, after the list's FieldAdding receivers let it; returns its internal name.</summary>
         public string Add(string strDisplayName, SPFieldType type, bool bRequired)

@@ -166,7 +166,7 @@ namespace Microsoft.SharePoint
         public string Email { get { return FarmStore.Attr(Element, "Email") ?? ""; } }
         public bool IsSiteAdmin { get { return (bool?)Element.Attribute("IsSiteAdmin") ?? false; } }
         public bool IsDomainGroup { get { return (bool?)Element.Attribute("IsDomainGroup") ?? false; } }
-        public bool IsApplicationPrincipal { get { return false; } }
+        public bool IsApplicationPrincipal { get { return (bool?)Element.Attribute("IsApplicationPrincipal") ?? false; } }
 
         /// <summary>The site collection's groups that have this user as a member.</summary>
         public SPGroupCollection Groups

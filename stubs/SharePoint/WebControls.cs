@@ -32,7 +32,6 @@ namespace Microsoft.SharePoint.WebControls
     public class ScriptLink : Control
     {
         public string Name { get; set; }
-        public bool LoadAfterUI { get; set; }
         public bool Localizable { get; set; }
         public bool OnDemand { get; set; }
 
@@ -46,7 +45,6 @@ namespace Microsoft.SharePoint.WebControls
     public class InputFormTextBox : TextBox
     {
         public bool RichText { get; set; }
-        public string RichTextMode { get; set; }
     }
 
     public class PickerEntity
@@ -54,11 +52,9 @@ namespace Microsoft.SharePoint.WebControls
         public PickerEntity() { EntityData = new Hashtable(); }
 
         public string Key { get; set; }
-        public string DisplayText { get; set; }
         public string Description { get; set; }
         public string EntityType { get; set; }
         public string EntityGroupName { get; set; }
-        public bool IsResolved { get; set; }
         public Hashtable EntityData { get; set; }
     }
 
@@ -85,9 +81,9 @@ namespace Microsoft.SharePoint.WebControls
             }
         }
 
-        static PickerEntity Entity(string key, string display, string entityType, string principalType)
+        static PickerEntity Entity(string key, string entityType, string principalType)
         {
-            var entity = new PickerEntity { Key = key, DisplayText = display, Description = key, EntityType = entityType, IsResolved = true };
+            var entity = new PickerEntity { Key = key, Description = key, EntityType = entityType };
             entity.EntityData["PrincipalType"] = principalType;
             return entity;
         }
@@ -96,23 +92,23 @@ namespace Microsoft.SharePoint.WebControls
         {
             SPWeb web = SPContext.Current.Web;
             SPUser user = web.SiteUsers.FirstOrDefault(u => string.Equals(u.LoginName, account, StringComparison.OrdinalIgnoreCase));
-            if (user != null) return Entity(user.LoginName, user.Name, "User", "User");
+            if (user != null) return Entity(user.LoginName, "User", "User");
             SPGroup group = web.Site.Element.Elements("Group").Select(g => new SPGroup(g)).FirstOrDefault(g => string.Equals(g.Name, account, StringComparison.OrdinalIgnoreCase));
-            if (group != null) return Entity(group.Name, group.Name, "SPGroup", "SharePointGroup");
+            if (group != null) return Entity(group.Name, "SPGroup", "SharePointGroup");
             if (!account.Contains("\\")) return null;
             string domain = account.Substring(0, account.IndexOf('\\')), name = account.Substring(account.IndexOf('\\') + 1);
             try
             {
                 using (var root = new DirectoryEntry("LDAP://" + domain))
-                using (var searcher = new DirectorySearcher(root, string.Format("(sAMAccountName={0})", name), new[] { "objectClass", "groupType", "displayName" }, SearchScope.Subtree))
+                using (var searcher = new DirectorySearcher(root, string.Format("(sAMAccountName={0})", name), new[] { "objectClass", "groupType" }, SearchScope.Subtree))
                 {
                     SearchResult found = searcher.FindOne();
                     if (found == null) return null;
                     string key = domain.ToUpperInvariant() + "\\" + name;
-                    if (!found.Properties["objectClass"].Cast<object>().Contains("group")) return Entity(key, (string)found.Properties["displayName"].Cast<object>().FirstOrDefault() ?? key, "User", "User");
+                    if (!found.Properties["objectClass"].Cast<object>().Contains("group")) return Entity(key, "User", "User");
                     // A group without the security bit of groupType is a distribution list.
                     bool security = found.Properties["groupType"].Count == 0 || (Convert.ToInt64(found.Properties["groupType"][0]) & 0x80000000) != 0;
-                    return security ? Entity(key, key, "SecGroup", "SecurityGroup") : Entity(key, key, "DL", "DistributionList");
+                    return security ? Entity(key, "SecGroup", "SecurityGroup") : Entity(key, "DL", "DistributionList");
                 }
             }
             catch (Exception) { return null; }

@@ -1,7 +1,10 @@
 // Stand-in for Microsoft.SharePoint.WebPartPages: SharePoint's web part base and the tool pane
 // that hosts editor parts. Mono's System.Web has no web part manager, display modes or zones,
-// and its WebPart.Direction throws, so the base gives its subclasses a manager of its own (the
-// stand-in's pages are always in browse mode) and a Direction that does not throw.
+// and its WebPart.Direction throws, so the base gives its subclasses a manager of its own (a page is
+// in design mode when its request asks for DisplayMode=Design, else in browse mode) and a Direction
+// that does not throw.
+using System;
+using System.Web;
 using System.Web.UI.WebControls;
 using System.Web.UI.WebControls.WebParts;
 
@@ -19,10 +22,13 @@ namespace Microsoft.SharePoint.WebPartPages
         public SPDisplayMode DisplayMode { get { return new SPDisplayMode(); } }
     }
 
-    /// <summary>Browse mode: the page cannot be designed.</summary>
+    /// <summary>Design mode (the request's DisplayMode=Design) allows designing the page; browse mode does not.</summary>
     public class SPDisplayMode
     {
-        public bool AllowPageDesign { get { return false; } }
+        public bool AllowPageDesign
+        {
+            get { return HttpContext.Current != null && string.Equals(HttpContext.Current.Request.QueryString["DisplayMode"], "Design", StringComparison.OrdinalIgnoreCase); }
+        }
     }
 
     /// <summary>The zone of the editor parts; Cancel leaves edit mode.</summary>

@@ -53,7 +53,7 @@ namespace Tests.BusinessCards
             var units = Bbc.UserUnitData.GetUserUnitsFromPickerEntities(new ArrayList { Entity(@"TEST\Ann", @"TEST\Ann", "User", "User"), Entity(@"TEST\Sales", @"TEST\Sales", "SecGroup", "SecurityGroup"), Entity("Owners", "Owners", "SPGroup", "SharePointGroup") });
             Assert.Equal(new[] { @"test\ann", @"TEST\Sales", "Owners" }, units.ConvertAll(u => u.Name));
             Assert.Equal(Bbc.UserUnitType.SecurityGroup, units[1].UnitType);
-            Assert.Throws<bbc::HarePoint.BusinessCards.Layouts.SaveSettingsException>(() => Bbc.UserUnitData.GetUserUnitsFromPickerEntities(new ArrayList { Entity("x", "x", "User", null) }));
+            Assert.Throws<Bbc.Layouts.SaveSettingsException>(() => Bbc.UserUnitData.GetUserUnitsFromPickerEntities(new ArrayList { Entity("x", "x", "User", null) }));
 
             var units003 = Hbc.UserUnitData.GetUserUnitsFromPickerEntities(new ArrayList { Entity(@"TEST\List", @"TEST\List", "DL", null), Entity("ben", "Ben", "User", null) });
             Assert.Equal(Hbc.UserUnitType.DistributionList, units003[0].UnitType);

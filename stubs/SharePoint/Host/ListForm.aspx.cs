@@ -52,7 +52,7 @@ namespace Microsoft.SharePoint.ApplicationPages
                 if (c.Value is BaseFieldControl) ((BaseFieldControl)c.Value).UpdateFieldValueInItem();
                 else item[c.Key] = ((TextBox)c.Value).Text;
             item.Update();
-            Response.Redirect("ListForm.aspx?List=" + list.ID);
+            Response.Redirect(Request.RawUrl.Split('?')[0] + "?List=" + list.ID);
         }
     }
 }

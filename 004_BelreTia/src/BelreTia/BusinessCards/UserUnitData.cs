@@ -65,7 +65,7 @@ namespace BelreTia.BusinessCards
                 if (entity.EntityData.ContainsKey("PrincipalType"))
                     type = (UserUnitType) Enum.Parse(typeof (UserUnitType), entity.EntityData["PrincipalType"].ToString());
                 else
-                    throw new HarePoint.BusinessCards.Layouts.SaveSettingsException(string.Format("Entity {0} has unknown type!", entity.Key));
+                    throw new Layouts.SaveSettingsException(string.Format("Entity {0} has unknown type!", entity.Key));
 
                 // Types not listed below are dropped without error.
                 switch (type)

@@ -16,7 +16,6 @@ using BelreTia.Web.UI;
 using BelreTia.Licensing;
 using Newtonsoft.Json;
 using HarePoint.BusinessCards;
-using HarePoint.BusinessCards.Layouts;
 
 namespace BelreTia.BusinessCards.Layouts
 {

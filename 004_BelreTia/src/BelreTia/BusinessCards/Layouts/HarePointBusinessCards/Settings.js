@@ -28,6 +28,11 @@ function switchLists(showId, hideId) {
     document.getElementById(hideId).style.display = 'none';
 }
 
+// The size boxes' validators (CustomValidator.ClientValidationFunction): a whole number.
+function settingsWholeNumber(source, args) {
+    args.IsValid = /^\s*\d+\s*$/.test(args.Value);
+}
+
 function viewPropertyList(url) {
     window.open(url, '_blank');
     return false;

@@ -4,7 +4,7 @@
 <!DOCTYPE html>
 <html>
 <head runat="server"><title>HarePoint Business Cards Settings</title>
-<script type="text/javascript" src="Template.js"></script><script type="text/javascript" src="Settings.js"></script>
+<script type="text/javascript" src="/_layouts/imnrc.js"></script><script type="text/javascript" src="Template.js"></script><script type="text/javascript" src="Settings.js"></script>
 </head>
 <body>
 <form runat="server">
