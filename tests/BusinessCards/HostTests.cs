@@ -93,9 +93,14 @@ namespace Tests.BusinessCards
         }
 
         [Fact]
-        public void GetADPhotoGivesTheDirectoryUsersPhoto()
+        public void GetADPhotoGivesTheDirectoryUsersPhotoOnlyWhileTheReaderAccountLogsOn()
         {
-            Assert.StartsWith("GIF89a", host.Get(Layouts + "GetADPhoto.ashx?property=thumbnailPhoto&domain=CONTOSO&name=bob", Bob).Body);
+            string photo = Layouts + "GetADPhoto.ashx?property=thumbnailPhoto&domain=CONTOSO&name=bob", directory = Path.Combine(host.Run, "directory.xml"), saved = File.ReadAllText(directory);
+            host.Post(Settings, Bob, @"txtADUsername=CONTOSO\bob", "txtADPassword=Bob#Pass1", "cmdOK=OK");
+            Assert.StartsWith("GIF89a", host.Get(photo, Bob).Body);
+            File.WriteAllText(directory, saved.Replace("Bob#Pass1", "Changed#1"));
+            try { Assert.Equal("", host.Get(photo, Bob).Body); }
+            finally { File.WriteAllText(directory, saved); }
         }
 
         [Fact]
@@ -118,6 +123,7 @@ namespace Tests.BusinessCards
             Assert.Contains("border-width: 3px;", page);
             Assert.Contains("var sortKey = \"AD Title\";", page);
             Assert.Contains("new UserSearcher('http://localhost:8080/sites/sales'", page);
+            Assert.Contains("In design mode profiles are not visible.", host.Get(Site + "/?DisplayMode=Design", Bob).Body);
 
             string farm = File.ReadAllText(host.FarmFile);
             XDocument expired = XDocument.Parse(farm);

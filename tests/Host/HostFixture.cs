@@ -98,7 +98,7 @@ namespace Tests.Host
             return m.Success ? WebUtility.HtmlDecode(m.Groups[1].Value) : null;
         }
 
-        /// <summary>Posts the page's form back as a browser does, with its fields as shown changed by "name=value" ones.</summary>
+        /// <summary>Posts the page's form back as a browser does (to its action), with its fields as shown changed by "name=value" ones.</summary>
         public Response Post(string path, string user, params string[] changes)
         {
             string page = Get(path, user).Body;
@@ -112,7 +112,8 @@ namespace Tests.Host
             foreach (Match m in Regex.Matches(page, "<textarea[^>]*name=\"([^\"]*)\"[^>]*>\r?\n?(.*?)</textarea>", RegexOptions.Singleline))
                 fields[m.Groups[1].Value] = WebUtility.HtmlDecode(m.Groups[2].Value);
             foreach (string change in changes) fields[change.Split('=')[0]] = change.Substring(change.IndexOf('=') + 1);
-            return Get(path, user, string.Join("&", fields.Select(f => WebUtility.UrlEncode(f.Key) + "=" + WebUtility.UrlEncode(f.Value))));
+            string action = new Uri(new Uri("http://host" + path), Attr(Regex.Match(page, "<form[^>]*>").Value, "action") ?? "").PathAndQuery;
+            return Get(action, user, string.Join("&", fields.Select(f => WebUtility.UrlEncode(f.Key) + "=" + WebUtility.UrlEncode(f.Value))));
         }
 
         public void Dispose()

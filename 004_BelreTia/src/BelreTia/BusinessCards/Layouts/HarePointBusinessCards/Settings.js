@@ -81,13 +81,14 @@ function showPreview() {
 }
 
 // Each Inherit check box shows the parent's values (the second set) and hides this level's (the
-// first), or the other way round.
+// first, the size boxes with their validators), or the other way round.
 var settingsInheritSwitches = {
     chkInheritIncluded: ['includedCell', 'includedInheritedCell'],
     chkInheritExcluded: ['excludedCell', 'excludedInheritedCell'],
     chkInheritOnlineStatus: ['chkUseCommunicatorStatus', 'chkUseCommunicatorStatusInherited'],
     chkInheritSort: ['lstSortKeys radioSortAsc radioSortDesc', 'lstSortKeysInherited radioSortAscInherited radioSortDescInherited'],
-    chkInheritTemplate: ['lstPatterns htmlCardTemplatePanel lstBorderStyle lstBorderColor txtBorderWidth txtCardMargin txtCardPadding txtCardWidth txtCardHeight txtPhotoWidth txtPhotoHeight',
+    chkInheritTemplate: ['lstPatterns htmlCardTemplatePanel lstBorderStyle lstBorderColor txtBorderWidth txtCardMargin txtCardPadding txtCardWidth txtCardHeight txtPhotoWidth txtPhotoHeight'
+        + ' borderWidthValidator cardMarginValidator cardPaddingValidator cardWidthValidator cardHeightValidator photoWidthValidator photoHeightValidator',
         'htmlCardTemplateInheritedPanel lstBorderStyleInherited lstBorderColorInherited txtBorderWidthInherited txtCardMarginInherited txtCardPaddingInherited txtCardWidthInherited txtCardHeightInherited txtPhotoWidthInherited txtPhotoHeightInherited']
 };
 
