@@ -27,8 +27,8 @@ namespace BelreTia.Algorithms
 
         public int CompareTo(ComparableList<T> other)
         {
-            if (Position > Count) return -1;
-            if (other.Position > other.Count) return 1;
+            if (Position >= Count) return -1;
+            if (other.Position >= other.Count) return 1;
 
             // Position must be less than Count here, or the indexer throws.
             return this[Position].CompareTo(other[other.Position]);

@@ -89,6 +89,11 @@ namespace Tests.LicenseCalc
         {
             var lists = new List<List<string>> { new List<string> { "b", "a" }, new List<string> { "B", "c" }, new List<string> { "A" } };
             Assert.Equal(3, Algo.NumberOfUniqueStrings(lists));
+            // a list read to its end orders before one that still has an element
+            var used = new ComparableList<string>(new List<string> { "a" }) { Position = 1 };
+            var next = new ComparableList<string>(new List<string> { "b" });
+            Assert.Equal(-1, used.CompareTo(next));
+            Assert.Equal(1, next.CompareTo(used));
         }
 
         [Fact]
