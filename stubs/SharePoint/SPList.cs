@@ -303,7 +303,13 @@ namespace Microsoft.SharePoint
         public SPCheckOutStatus CheckOutStatus { get { return item["CheckedOut"] == null ? SPCheckOutStatus.None : SPCheckOutStatus.LongTerm; } }
 
         public void CheckOut() { item["CheckedOut"] = "1"; item.Update(); }
-        public void CheckIn(string checkinComment) { item["CheckedOut"] = null; item.Update(); }
+        /// <summary>A file that is not checked out throws, as in SharePoint.</summary>
+        public void CheckIn(string checkinComment)
+        {
+            if (CheckOutType == SPCheckOutType.None) throw new SPException(string.Format("The file {0} is not checked out.", Name));
+            item["CheckedOut"] = null;
+            item.Update();
+        }
 
         public void Delete() { item.Delete(); }
     }

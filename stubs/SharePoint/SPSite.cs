@@ -53,6 +53,9 @@ namespace Microsoft.SharePoint
 
         public SPWeb OpenWeb() { return RootWeb; }
 
+        /// <summary>The web of the site collection with that ID.</summary>
+        public SPWeb OpenWeb(Guid gWebId) { return AllWebs.First(w => w.ID == gWebId); }
+
         /// <summary>The root web's gallery of that kind; SharePoint creates it with the site collection.</summary>
         public SPList GetCatalog(SPListTemplateType typeCatalog) { return RootWeb.Lists.Ensure(typeCatalog.ToString(), typeCatalog.ToString()); }
 

@@ -77,7 +77,7 @@ namespace Tests.BusinessCards
             Assert.Equal(new[] { @"contoso\\bob", @"contoso\\ivy" }, Regex.Matches(host.Get(handler + "1&domain=CONTOSO&group=Sales", Bob).Body, @"contoso\\\\\w+").Cast<Match>().Select(m => m.Value));
             Assert.Equal(new[] { @"contoso\\bob", @"contoso\\ivy" }, Regex.Matches(host.Get(handler + "2&names=ivy,bob,nobody", Bob).Body, @"""Login"":""([^""]*)""").Cast<Match>().Select(m => m.Groups[1].Value));
             Assert.Contains(@"""EMail"":""bob@contoso.local""", host.Get("/_layouts/HarePointBusinessCards/GetUserInfo.ashx?type=4&group=Helpdesk&properties=[\"EMail\"]", Bob).Body);
-            Assert.Equal("\"There is no such object on the server: LDAP://NOWHERE\"", host.Get(handler + "3&domain=NOWHERE&names=bob", Bob).Body);
+            Assert.Equal("\"Domain NOWHERE not found\"", host.Get(handler + "3&domain=NOWHERE&names=bob", Bob).Body);
         }
 
         [Fact]

@@ -63,6 +63,7 @@ namespace Tests.BusinessCards
         public void SettingsPageRefusesAWrongReaderAccountStoresWhatOkSavesAndLeavesWhatCancelDrops()
         {
             Assert.Contains("color:Red;\">The account could not be checked", host.Post(Settings, Bob, @"txtADUsername=CONTOSO\ivy", "txtADPassword=wrong", "cmdOK=OK").Body);
+            Assert.Contains("value=\"x\" size=\"3\" name=\"txtCardWidth\"", host.Post(Settings, Bob, "txtBorderWidth=", "txtCardWidth=x", "cmdOK=OK").Body);
             Assert.DoesNotContain(@"Login=""CONTOSO\ivy""", StoredSettings);
             Assert.Equal(302, host.Post(Settings, Bob, @"txtADUsername=CONTOSO\ivy", "txtADPassword=Ivy#Pass1", @"peIncluded=CONTOSO\Sales", "sort=radioSortDesc", "cmdOK=OK").Status);
             Assert.Equal(302, host.Post(Settings, Bob, @"peIncluded=CONTOSO\bob", "cmdCancel=Cancel").Status);
@@ -89,7 +90,7 @@ namespace Tests.BusinessCards
             Assert.Equal(new[] { @"contoso\\bob", @"contoso\\ivy" }, Regex.Matches(host.Get(handler + "1&domain=CONTOSO&group=Sales", Bob).Body, @"contoso\\\\\w+").Cast<Match>().Select(m => m.Value));
             Assert.Contains(@"""EMail"":""ivy@contoso.local""", host.Get(handler + "6&names=ivy&properties=[\"EMail\"]", Bob).Body);
             Assert.Contains(@"""Login"":""contoso\\bob""", host.Get("/_layouts/HarePointBusinessCards/GetUserInfo.ashx?type=0&group=Helpdesk", Bob).Body);
-            Assert.Equal("\"There is no such object on the server: LDAP://NOWHERE\"", host.Get(handler + "3&domain=NOWHERE&names=bob", Bob).Body);
+            Assert.Equal("\"Domain NOWHERE not found\"", host.Get(handler + "3&domain=NOWHERE&names=bob", Bob).Body);
         }
 
         [Fact]

@@ -1,7 +1,11 @@
 extern alias hbc;
 extern alias bbc;
+using System;
 using System.Collections;
 using System.DirectoryServices;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.WebControls;
 using Xunit;
@@ -59,6 +63,28 @@ namespace Tests.BusinessCards
             Assert.Equal(Hbc.UserUnitType.DistributionList, units003[0].UnitType);
             Assert.Equal("ben", units003[1].Name);
             Assert.Throws<Hbc.Layouts.SaveSettingsException>(() => Hbc.UserUnitData.GetUserUnitsFromPickerEntities(new ArrayList { Entity("x", "x", "Role", null) }));
+        }
+
+        [Fact]
+        public void HelpTopicsAreAddedToTheirCategoryInALibraryWithoutCheckOutAndRemovedByFileName()
+        {
+            string farm = Path.Combine(TestHost.UseFreshData(), "farm.xml");
+            File.WriteAllText(farm, new Regex("<Web />").Replace(File.ReadAllText(farm), "<Web><List Id=\"" + Guid.NewGuid() + "\" Title=\"Site Collection Help\" Template=\"DocumentLibrary\">"
+                + "<Field Name=\"ContentTypeId\" /><Field Name=\"FileLeafRef\" /><Field Name=\"Title\" /><Field Name=\"HelpLocaleId\" /><Field Name=\"HelpCollectionProduct\" />"
+                + "<ContentType Id=\"0x01200096501358E9504B1A98FE7E8AC436060F01\" /><ContentType Id=\"0x0120008DA1DFDB55E84AA7BE833756C834A9AD01\" /><ContentType Id=\"0x0101002BC33ABE0D8E4C16869C93111418065201\" /></List></Web>", 1));
+            using (var site = new SPSite("http://test"))
+            {
+                var help003 = new hbc::HarePoint.Utilities.HelpMaintainer(site.RootWeb);
+                var help004 = new bbc::BelreTia.Utilities.HelpMaintainer(site.RootWeb);
+                help003.EnsureHelpCategory(help003.EnsureHelpCollection("Cards", 1033).Name, "Templates");
+                SPFileCollection topics = ((SPDocumentLibrary)site.RootWeb.Lists["Site Collection Help"]).RootFolder.SubFolders["Cards"].SubFolders["Templates"].Files;
+
+                Assert.Equal("Editing", help003.AddHelpTopic("Cards", "Templates", "Editing", "Editing.htm", new byte[] { 1 }, false).Item["Title"]);
+                Assert.Equal("Cards", help004.AddHelpTopic("Cards", "Templates", "Cards", "Cards.htm", new byte[] { 1 }, false).Item["Title"]);
+                Assert.Equal(SPFile.SPCheckOutType.None, help003.AddHelpTopic("Cards", "Templates", "Editing", "Editing.htm", new byte[] { 2 }, true).CheckOutType);
+                help003.RemoveHelpTopicIfExist("Cards", "Templates", "Editing.htm");
+                Assert.Equal(new[] { "Cards.htm" }, topics.Select(f => f.Name));
+            }
         }
 
         [Fact]

@@ -90,7 +90,7 @@ namespace HarePoint.BusinessCards
                 Add(property);
         }
 
-        private static PropertyCollection _defaultProperties;
+        private static volatile PropertyCollection _defaultProperties;
 
         /// <summary>
         /// The collection is built on first access and then shared by every caller, so changes to
@@ -103,11 +103,13 @@ namespace HarePoint.BusinessCards
             {
                 if (_defaultProperties == null)
                 {
-                    _defaultProperties = new PropertyCollection();
+                    // Filled before it is shared, so a request that reads it meanwhile never sees it half built.
+                    var defaultProperties = new PropertyCollection();
                     foreach (var commonProperty in Globals.CommonADProperties)
-                        _defaultProperties.Add(commonProperty);
+                        defaultProperties.Add(commonProperty);
                     foreach (var commonProperty in Globals.CommonSPProperties)
-                        _defaultProperties.Add(commonProperty);
+                        defaultProperties.Add(commonProperty);
+                    _defaultProperties = defaultProperties;
                 }
                 return _defaultProperties;
             }

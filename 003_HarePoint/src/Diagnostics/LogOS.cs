@@ -38,11 +38,11 @@ namespace HarePoint.Diagnostics
                     {
                         if (EventLog.SourceExists(source))
                         {
-                            var log = new EventLog
+                            using (var log = new EventLog
                             {
                                 Source = source
-                            };
-                            log.WriteEntry(message, eventType);
+                            })
+                                log.WriteEntry(message, eventType);
                         }
                     }
                     catch { }

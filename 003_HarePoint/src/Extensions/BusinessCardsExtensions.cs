@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.DirectoryServices.ActiveDirectory;
 using System.Drawing;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -54,6 +56,29 @@ namespace HarePoint.Extensions
         public static void SetFieldByStaticName(this SPListItem item, string staticName, object value)
         {
             item[item.Fields.TryGetFieldByStaticName(staticName).Id] = value;
+        }
+
+        /// <summary>
+        /// Whether the name, NetBIOS ("CONTOSO") or DNS ("contoso.local"), is the forest's root domain or a
+        /// domain the root trusts; false on a machine outside a domain. The directory reader's credentials
+        /// go only to such a domain, never to a server that a request names.
+        /// </summary>
+        public static bool IsForestDomain(this string name)
+        {
+            try
+            {
+                using (Forest forest = Forest.GetCurrentForest())
+                {
+                    var domains = new List<string> { forest.RootDomain.Name };
+                    domains.AddRange(forest.RootDomain.GetAllTrustRelationships().Cast<TrustRelationshipInformation>().Select(trust => trust.TargetName));
+                    return domains.Any(domain => string.Equals(domain, name, StringComparison.OrdinalIgnoreCase)
+                                                 || string.Equals(domain.Split('.')[0], name, StringComparison.OrdinalIgnoreCase));
+                }
+            }
+            catch (ActiveDirectoryObjectNotFoundException)
+            {
+                return false;
+            }
         }
     }
 }

@@ -103,7 +103,10 @@ namespace HarePoint.Utilities
             item.SetFieldByStaticName("Title", name);
             item.SystemUpdate();
 
-            newFile.CheckIn("");
+            // Only a checked-out file can be checked in; a new file in a library that does not force
+            // check-out never was.
+            if (newFile.CheckOutType != SPFile.SPCheckOutType.None)
+                newFile.CheckIn("");
 
             return newFile;
         }
@@ -138,9 +141,9 @@ namespace HarePoint.Utilities
             if (!rootFolder.SubFolders.Contains(category)) { return; }
             SPFolder categoryFolder = rootFolder.SubFolders[category];
 
-            if (categoryFolder.SubFolders.Contains(fileName))
+            if (categoryFolder.Files.TryGetFile(fileName) != null)
             {
-                categoryFolder.SubFolders.Delete(fileName);
+                categoryFolder.Files.Delete(fileName);
                 categoryFolder.Update();
             }
         }

@@ -241,7 +241,11 @@ namespace HarePoint.BusinessCards.Fields
             set
             {
                 EnsureChildControls();
-                string selectedProperty = (string)ItemFieldValue;
+                string selectedProperty = (string)value;
+
+                // A new item has no value yet, so both lists stay as the template shows them.
+                if (selectedProperty == null)
+                    return;
 
                 // Any value not starting with "AD" is treated as SharePoint, and Substring(3)
                 // takes off the two-letter prefix and the colon.

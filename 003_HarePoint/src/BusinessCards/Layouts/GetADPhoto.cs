@@ -7,6 +7,7 @@ using System.DirectoryServices.ActiveDirectory;
 using BelreTia.Algorithms;
 using Newtonsoft.Json;
 using System.Text;
+using HarePoint.Extensions;
 
 namespace HarePoint.BusinessCards.Layouts
 {
@@ -30,6 +31,13 @@ namespace HarePoint.BusinessCards.Layouts
             string name = context.Request.QueryString["name"];
             var settings = AppSettings.Restore(SPContext.Current.Site);
 
+            // The reader's credentials go to a domain of this forest only.
+            if (!domain.IsForestDomain())
+            {
+                context.Response.End();
+                return;
+            }
+
             using (var rootEntry = Common.Credentials.IsNullOrEmpty(settings.ADReader)
                                        ? new DirectoryEntry("LDAP://" + domain)
                                        : new DirectoryEntry("LDAP://" + domain, settings.ADReader.Login, settings.ADReader.Password))
@@ -43,7 +51,7 @@ namespace HarePoint.BusinessCards.Layouts
                     entry = searcher.FindOne();
                 }
                 catch { }
-                if (entry != null)
+                if (entry != null && entry.Properties[property].Count > 0)
                 {
                     var binaryPhoto = (byte[]) entry.Properties[property][0];
                     context.Response.BinaryWrite(binaryPhoto);

@@ -280,9 +280,20 @@ namespace HarePoint.BusinessCards.Layouts
 
         private static DirectoryEntry GetDirectoryEntry(string dn, Credentials creds)
         {
+            // The reader's credentials go to a domain of this forest only.
+            if (!dn.IsForestDomain())
+                return null;
             var entry = Credentials.IsNullOrEmpty(creds) ? new DirectoryEntry(string.Format("LDAP://{0}", dn), null, null, AuthenticationTypes.Secure) : new DirectoryEntry(string.Format("LDAP://{0}", dn), creds.Login, creds.Password, AuthenticationTypes.Secure);
-            if (entry.NativeObject != null)
-                return entry;
+            try
+            {
+                if (entry.NativeObject != null)
+                    return entry;
+            }
+            catch
+            {
+                entry.Dispose();
+                throw;
+            }
             return null;
         }
 

@@ -15,7 +15,14 @@ namespace HarePoint.Web.UI
     /// </summary>
     public class InputFormTextBoxWithTemplates : InputFormTextBox
     {
-        private static readonly Random IdGenerator = new Random();
+        // Random is not thread-safe, so each thread (each request being built) has its own.
+        [ThreadStatic]
+        private static Random _idGenerator;
+
+        private static Random IdGenerator
+        {
+            get { return _idGenerator ?? (_idGenerator = new Random()); }
+        }
 
         private DropDownList _templatesList;
 

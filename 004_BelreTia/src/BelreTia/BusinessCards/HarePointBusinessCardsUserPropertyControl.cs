@@ -194,9 +194,13 @@ namespace BelreTia.BusinessCards
             set
             {
                 this.EnsureChildControls();
-                // The setter reads ItemFieldValue, not the value passed in; any value not starting
-                // with "AD" is treated as SP.
-                var valueString = (string)ItemFieldValue;
+                // Any value not starting with "AD" is treated as SP; a new item has no value yet, so
+                // both lists stay as the template shows them.
+                var valueString = (string)value;
+                if (valueString == null)
+                {
+                    return;
+                }
                 if (valueString.StartsWith("AD"))
                 {
                     _radioAD.Checked = true;

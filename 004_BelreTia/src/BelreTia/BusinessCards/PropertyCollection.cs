@@ -17,7 +17,7 @@ namespace BelreTia.BusinessCards
         /// <summary>
         /// A collection with default properties
         /// </summary>
-        private static PropertyCollection _defaultProperties;
+        private static volatile PropertyCollection _defaultProperties;
 
         /// <summary>
         /// Initializes a new instance of the <see cref="PropertyCollection"/> class.
@@ -179,12 +179,14 @@ namespace BelreTia.BusinessCards
                 {
                     // Built on first use and then shared. Every caller gets the same mutable
                     // instance, so changes made through it persist for later callers. An AD and an
-                    // SP property with the same DisplayName would make Add throw here.
-                    _defaultProperties = new PropertyCollection();
+                    // SP property with the same DisplayName would make Add throw here. It is filled
+                    // before it is shared, so a request that reads it meanwhile never sees it half built.
+                    var defaultProperties = new PropertyCollection();
                     foreach (var item in Globals.CommonADProperties)
-                        _defaultProperties.Add(item);
+                        defaultProperties.Add(item);
                     foreach (var item in Globals.CommonSPProperties)
-                        _defaultProperties.Add(item);
+                        defaultProperties.Add(item);
+                    _defaultProperties = defaultProperties;
                 }
 
                 return _defaultProperties;

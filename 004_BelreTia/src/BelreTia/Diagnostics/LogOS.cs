@@ -46,9 +46,11 @@ namespace BelreTia.Diagnostics
                             // notice.
                             if (EventLog.SourceExists(source))
                             {
-                                EventLog log = new EventLog();
-                                log.Source = source;
-                                log.WriteEntry(message, eventType);
+                                using (EventLog log = new EventLog())
+                                {
+                                    log.Source = source;
+                                    log.WriteEntry(message, eventType);
+                                }
                             }
                         }
                         catch(Exception)

@@ -189,7 +189,8 @@ namespace BelreTia.Utilities
             topicItem.SystemUpdate();
 
             // Checking page in and out to fix BUG with error "Object reference not set to an instance of an object" when editing with SharePoint Designer
-            topicFile.CheckIn("");
+            // (only a checked-out file can be checked in; a new file in a library that does not force check-out never was)
+            if (topicFile.CheckOutType != SPFile.SPCheckOutType.None) topicFile.CheckIn("");
 
             // The returned file is already checked in, so callers that change it further must
             // check it out first.

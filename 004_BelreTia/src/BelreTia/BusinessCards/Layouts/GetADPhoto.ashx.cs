@@ -3,6 +3,7 @@ using System.Linq;
 using System.Text;
 using System.Web;
 using HarePoint.PasswordChanger;
+using HarePoint.Extensions;
 using Microsoft.SharePoint;
 
 namespace BelreTia.BusinessCards.Layouts
@@ -30,6 +31,13 @@ namespace BelreTia.BusinessCards.Layouts
             String name = context.Request.QueryString["name"];
 
             AppSettings settings = AppSettings.Restore(SPContext.Current.Site);
+
+            // The reader's credentials go to a domain of this forest only.
+            if (!domain.IsForestDomain())
+            {
+                context.Response.End();
+                return;
+            }
             
             // 2.
             // Get photo
@@ -50,7 +58,7 @@ namespace BelreTia.BusinessCards.Layouts
                 // 3.
                 // Return it!
 
-                if (resultByName != null)
+                if (resultByName != null && resultByName.Properties[property].Count > 0)
                 {
                     byte[] image = (byte[])resultByName.Properties[property][0];
 

@@ -198,25 +198,30 @@ namespace BelreTia.BusinessCards.Layouts
             var users = new List<User>();
             SPSecurity.RunWithElevatedPrivileges(() =>
             {
-                var list = SPContext.Current.Web.SiteUserInfoList;
-                var query = new SPQuery
+                // Only a site and web opened here run with the elevated identity; the context's keep the caller's.
+                using (var site = new SPSite(SPContext.Current.Site.ID))
+                using (var web = site.OpenWeb(SPContext.Current.Web.ID))
                 {
-                    Query = CreateSPQueryString("Or", "Contains", "Name", "Text", userNames),
-                    ViewFields = CreateViewFieldsString(properties)
-                };
-                var items = list.GetItems(query);
-                foreach (SPListItem item in items)
-                {
-                    var login = item["Name"].ToString();
-                    if (userNames.Any(x => login.EndsWith(x, StringComparison.InvariantCultureIgnoreCase)))
+                    var list = web.SiteUserInfoList;
+                    var query = new SPQuery
                     {
-                        if (login.Contains('\\'))
+                        Query = CreateSPQueryString("Or", "Contains", "Name", "Text", userNames),
+                        ViewFields = CreateViewFieldsString(properties)
+                    };
+                    var items = list.GetItems(query);
+                    foreach (SPListItem item in items)
+                    {
+                        var login = item["Name"].ToString();
+                        if (userNames.Any(x => login.EndsWith(x, StringComparison.InvariantCultureIgnoreCase)))
                         {
-                            login = login.Substring(login.LastIndexOf('|') + 1);
+                            if (login.Contains('\\'))
+                            {
+                                login = login.Substring(login.LastIndexOf('|') + 1);
+                            }
+                            var user = new User(login);
+                            user.AddSPProperties(item, properties);
+                            users.Add(user);
                         }
-                        var user = new User(login);
-                        user.AddSPProperties(item, properties);
-                        users.Add(user);
                     }
                 }
             });
@@ -229,22 +234,26 @@ namespace BelreTia.BusinessCards.Layouts
             var users = new List<User>();
             SPSecurity.RunWithElevatedPrivileges(() =>
             {
-                var group = SPContext.Current.Web.TryGetGroup(groupName);
-                if (group == null)
+                using (var site = new SPSite(SPContext.Current.Site.ID))
+                using (var web = site.OpenWeb(SPContext.Current.Web.ID))
                 {
-                    return;
-                }
-                SPList list = SPContext.Current.Web.SiteUserInfoList;
-                foreach (SPUser member in group.Users)
-                {
-                    var login = member.LoginName;
-                    if (login.Contains('\\'))
+                    var group = web.TryGetGroup(groupName);
+                    if (group == null)
                     {
-                        login = login.Substring(login.LastIndexOf('|') + 1);
+                        return;
                     }
-                    var user = new User(login);
-                    user.AddSPProperties(list.GetItemByIdSelectedFields(member.ID, properties.ToArray()), properties);
-                    users.Add(user);
+                    SPList list = web.SiteUserInfoList;
+                    foreach (SPUser member in group.Users)
+                    {
+                        var login = member.LoginName;
+                        if (login.Contains('\\'))
+                        {
+                            login = login.Substring(login.LastIndexOf('|') + 1);
+                        }
+                        var user = new User(login);
+                        user.AddSPProperties(list.GetItemByIdSelectedFields(member.ID, properties.ToArray()), properties);
+                        users.Add(user);
+                    }
                 }
             });
             return users;
@@ -286,8 +295,21 @@ namespace BelreTia.BusinessCards.Layouts
 
         private static DirectoryEntry GetDirectoryEntry(string dn, Credentials creds)
         {
+            // The reader's credentials go to a domain of this forest only.
+            if (!dn.IsForestDomain())
+            {
+                return null;
+            }
             var dirEntry = Credentials.IsNullOrEmpty(creds) ? new DirectoryEntry(string.Format("LDAP://{0}", dn), null, null, AuthenticationTypes.Secure) : new DirectoryEntry(string.Format("LDAP://{0}", dn), creds.Login, creds.Password, AuthenticationTypes.Secure);
-            return (dirEntry.NativeObject != null ? dirEntry : null);
+            try
+            {
+                return (dirEntry.NativeObject != null ? dirEntry : null);
+            }
+            catch
+            {
+                dirEntry.Dispose();
+                throw;
+            }
         }
 
         private static string CreateOrFilter(string attrName, IEnumerable<string> values)

@@ -84,7 +84,7 @@ namespace BelreTia.BusinessCards.Layouts
 
         protected void cmdOK_Click(object sender, EventArgs e)
         {
-            if (_validationFail)
+            if (_validationFail || !IsValid)
                 return;
 
             try
@@ -103,8 +103,8 @@ namespace BelreTia.BusinessCards.Layouts
 
                 _settings.UseCommunicatorStatus = chkUseCommunicatorStatus.Checked;
 
-                // int.Parse throws on empty or non-numeric text; only SaveSettingsException is
-                // caught here.
+                // ValidateSizes has made sure that int.Parse reads each box; only
+                // SaveSettingsException is caught here.
                 _settings.CardTemplate = new Template(
                     "Custom",
                     htmlCardTemplate.Text,
@@ -417,6 +417,13 @@ namespace BelreTia.BusinessCards.Layouts
 
             if (!args.IsValid)
                 _validationFail = true;
+        }
+
+        protected void ValidateSizes(object sender, ServerValidateEventArgs args)
+        {
+            int number;
+            args.IsValid = new[] { txtBorderWidth, txtCardMargin, txtCardPadding, txtCardWidth, txtCardHeight, txtPhotoWidth, txtPhotoHeight }
+                .All(box => int.TryParse(box.Text, out number));
         }
 
         void SaveCredentials()

@@ -8,10 +8,12 @@ namespace BelreTia.Web.UI
     public class InputFormTextBoxWithTemplates : InputFormTextBox
     {
         /// <summary>
-        /// Shared across instances, and only used to keep CSS class names and control IDs distinct
-        /// on a page.
+        /// One per thread, as Random is not thread-safe, and only used to keep CSS class names and
+        /// control IDs distinct on a page.
         /// </summary>
-        private static readonly Random IdGenerator = new Random();
+        [ThreadStatic]
+        private static Random _idGenerator;
+        private static Random IdGenerator { get { return _idGenerator ?? (_idGenerator = new Random()); } }
         public string Templates { get; set; }
         public string OnTemplateSelect { get; set; }        
         public string HelpUrl { get; set; }

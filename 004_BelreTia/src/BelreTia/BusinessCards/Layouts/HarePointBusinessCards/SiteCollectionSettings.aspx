@@ -28,7 +28,8 @@
   width <asp:TextBox ID="txtBorderWidth" runat="server" Columns="3" /></td></tr>
 <tr><td>Card</td><td>margin <asp:TextBox ID="txtCardMargin" runat="server" Columns="3" /> padding <asp:TextBox ID="txtCardPadding" runat="server" Columns="3" />
   width <asp:TextBox ID="txtCardWidth" runat="server" Columns="3" /> height <asp:TextBox ID="txtCardHeight" runat="server" Columns="3" /></td></tr>
-<tr><td>Photo</td><td>width <asp:TextBox ID="txtPhotoWidth" runat="server" Columns="3" /> height <asp:TextBox ID="txtPhotoHeight" runat="server" Columns="3" /></td></tr>
+<tr><td>Photo</td><td>width <asp:TextBox ID="txtPhotoWidth" runat="server" Columns="3" /> height <asp:TextBox ID="txtPhotoHeight" runat="server" Columns="3" />
+  <asp:CustomValidator ID="validatorSizes" runat="server" OnServerValidate="ValidateSizes" ErrorMessage="The border width and the sizes are whole numbers." /></td></tr>
 <tr><td>Properties</td><td><asp:Button ID="cmdEditProperties" runat="server" Text="Edit property list" CausesValidation="false" /><asp:Label ID="lblPropertiesError" runat="server" /></td></tr>
 <tr><td>Licence</td><td><asp:Label ID="lblVersion" runat="server" /><br /><asp:Label ID="lblTrial" runat="server" /><br /><asp:Label ID="lblLicenseStatus" runat="server" /><br />
   <asp:TextBox ID="txtLicenseKeys" runat="server" TextMode="MultiLine" Rows="3" Columns="80" /><br /><asp:Label ID="lblLicenseChanges" runat="server" /></td></tr>
