@@ -59,6 +59,7 @@ namespace Tests.BusinessCards
         {
             Assert.Equal(302, host.Post(Settings, Bob, "chkInheritIncluded=", @"peIncluded=CONTOSO\Sales", "chkInheritSort=", "lstSortKeys=AD Title", "sort=radioSortDesc", "cmdOK=OK").Status);
             Assert.Equal(302, host.Post(Settings, Bob, @"peIncluded=CONTOSO\bob", "cmdCancel=Cancel").Status);
+            Assert.Contains("value=\"x\" size=\"3\" name=\"txtCardWidth\"", host.Post(Settings, Bob, "chkInheritTemplate=", "txtBorderWidth=", "txtCardWidth=x", "cmdOK=OK").Body);
             string web = Stored(WebFeature);
             Assert.Contains(@"<IncludedList><UserUnitData Name=""CONTOSO\Sales"" UnitType=""SecurityGroup"" /></IncludedList><SortOptions Key=""AD Title"" Direction=""Descending"" />", web);
             Assert.Contains("InheritExcludedList=\"true\"", web);

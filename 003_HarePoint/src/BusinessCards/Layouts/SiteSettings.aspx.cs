@@ -46,6 +46,9 @@ namespace HarePoint.BusinessCards.Layouts
         /// </summary>
         protected void cmdOK_Click(object sender, EventArgs e)
         {                          
+            if (!IsValid)
+                return;
+
             _settings.InheritIncludedList = chkInheritIncluded.Checked;
             _settings.IncludedList = _settings.InheritIncludedList ? null : UserUnitData.GetUserUnitsFromPickerEntities(peIncluded.ResolvedEntities);
 
@@ -62,9 +65,9 @@ namespace HarePoint.BusinessCards.Layouts
             _settings.UseCommunicatorStatus = chkUseCommunicatorStatus.Checked;
 
             _settings.InheritCardTemplate = chkInheritTemplate.Checked;
-            // int.Parse throws FormatException on empty or non-integer text, so every size and
-            // width box must hold integer text at this point. The dropdown values are the enum
-            // integers that FillControls writes.
+            // int.Parse throws FormatException on empty or non-integer text; ValidateWholeNumber
+            // has made sure every size and width box holds integer text at this point. The dropdown
+            // values are the enum integers that FillControls writes.
             _settings.CardTemplate = _settings.InheritCardTemplate ? null : new Template("Custom",
     htmlCardTemplate.Text,
     new BorderOptions((BorderStyle)int.Parse(lstBorderStyle.SelectedValue), (KnownColor)int.Parse(lstBorderColor.SelectedValue), int.Parse(txtBorderWidth.Text)),
@@ -74,6 +77,13 @@ namespace HarePoint.BusinessCards.Layouts
             // nothing after it runs.
             _settings.Update(SPContext.Current.Web);
             Response.Redirect(string.Format("{0}/_layouts/settings.aspx", SPContext.Current.Web.Url));
+        }
+
+        protected void ValidateWholeNumber(object source, ServerValidateEventArgs args)
+        {
+            int number;
+            // An inherited template's boxes are not read.
+            args.IsValid = chkInheritTemplate.Checked || int.TryParse(args.Value, out number);
         }
 
         protected void cmdCancel_Click(object sender, EventArgs e)

@@ -32,19 +32,19 @@
 <asp:TableRow><asp:TableCell>Border <asp:DropDownList ID="lstBorderStyle" runat="server" /><asp:DropDownList ID="lstBorderStyleInherited" runat="server" Enabled="false" />
   <asp:DropDownList ID="lstBorderColor" runat="server" /><asp:DropDownList ID="lstBorderColorInherited" runat="server" Enabled="false" />
   width <asp:TextBox ID="txtBorderWidth" runat="server" Columns="3" /><asp:TextBox ID="txtBorderWidthInherited" runat="server" Columns="3" Enabled="false" />
-  <asp:CustomValidator ID="borderWidthValidator" runat="server" ControlToValidate="txtBorderWidth" ErrorMessage="A whole number" ClientValidationFunction="settingsWholeNumber" /></asp:TableCell></asp:TableRow>
+  <asp:CustomValidator ID="borderWidthValidator" runat="server" ControlToValidate="txtBorderWidth" ErrorMessage="A whole number" ClientValidationFunction="settingsWholeNumber" ValidateEmptyText="true" OnServerValidate="ValidateWholeNumber" /></asp:TableCell></asp:TableRow>
 <asp:TableRow><asp:TableCell>Card margin <asp:TextBox ID="txtCardMargin" runat="server" Columns="3" /><asp:TextBox ID="txtCardMarginInherited" runat="server" Columns="3" Enabled="false" />
-  <asp:CustomValidator ID="cardMarginValidator" runat="server" ControlToValidate="txtCardMargin" ErrorMessage="A whole number" ClientValidationFunction="settingsWholeNumber" />
+  <asp:CustomValidator ID="cardMarginValidator" runat="server" ControlToValidate="txtCardMargin" ErrorMessage="A whole number" ClientValidationFunction="settingsWholeNumber" ValidateEmptyText="true" OnServerValidate="ValidateWholeNumber" />
   padding <asp:TextBox ID="txtCardPadding" runat="server" Columns="3" /><asp:TextBox ID="txtCardPaddingInherited" runat="server" Columns="3" Enabled="false" />
-  <asp:CustomValidator ID="cardPaddingValidator" runat="server" ControlToValidate="txtCardPadding" ErrorMessage="A whole number" ClientValidationFunction="settingsWholeNumber" />
+  <asp:CustomValidator ID="cardPaddingValidator" runat="server" ControlToValidate="txtCardPadding" ErrorMessage="A whole number" ClientValidationFunction="settingsWholeNumber" ValidateEmptyText="true" OnServerValidate="ValidateWholeNumber" />
   width <asp:TextBox ID="txtCardWidth" runat="server" Columns="3" /><asp:TextBox ID="txtCardWidthInherited" runat="server" Columns="3" Enabled="false" />
-  <asp:CustomValidator ID="cardWidthValidator" runat="server" ControlToValidate="txtCardWidth" ErrorMessage="A whole number" ClientValidationFunction="settingsWholeNumber" />
+  <asp:CustomValidator ID="cardWidthValidator" runat="server" ControlToValidate="txtCardWidth" ErrorMessage="A whole number" ClientValidationFunction="settingsWholeNumber" ValidateEmptyText="true" OnServerValidate="ValidateWholeNumber" />
   height <asp:TextBox ID="txtCardHeight" runat="server" Columns="3" /><asp:TextBox ID="txtCardHeightInherited" runat="server" Columns="3" Enabled="false" />
-  <asp:CustomValidator ID="cardHeightValidator" runat="server" ControlToValidate="txtCardHeight" ErrorMessage="A whole number" ClientValidationFunction="settingsWholeNumber" /></asp:TableCell></asp:TableRow>
+  <asp:CustomValidator ID="cardHeightValidator" runat="server" ControlToValidate="txtCardHeight" ErrorMessage="A whole number" ClientValidationFunction="settingsWholeNumber" ValidateEmptyText="true" OnServerValidate="ValidateWholeNumber" /></asp:TableCell></asp:TableRow>
 <asp:TableRow><asp:TableCell>Photo width <asp:TextBox ID="txtPhotoWidth" runat="server" Columns="3" /><asp:TextBox ID="txtPhotoWidthInherited" runat="server" Columns="3" Enabled="false" />
-  <asp:CustomValidator ID="photoWidthValidator" runat="server" ControlToValidate="txtPhotoWidth" ErrorMessage="A whole number" ClientValidationFunction="settingsWholeNumber" />
+  <asp:CustomValidator ID="photoWidthValidator" runat="server" ControlToValidate="txtPhotoWidth" ErrorMessage="A whole number" ClientValidationFunction="settingsWholeNumber" ValidateEmptyText="true" OnServerValidate="ValidateWholeNumber" />
   height <asp:TextBox ID="txtPhotoHeight" runat="server" Columns="3" /><asp:TextBox ID="txtPhotoHeightInherited" runat="server" Columns="3" Enabled="false" />
-  <asp:CustomValidator ID="photoHeightValidator" runat="server" ControlToValidate="txtPhotoHeight" ErrorMessage="A whole number" ClientValidationFunction="settingsWholeNumber" /></asp:TableCell></asp:TableRow>
+  <asp:CustomValidator ID="photoHeightValidator" runat="server" ControlToValidate="txtPhotoHeight" ErrorMessage="A whole number" ClientValidationFunction="settingsWholeNumber" ValidateEmptyText="true" OnServerValidate="ValidateWholeNumber" /></asp:TableCell></asp:TableRow>
 </asp:Table>
 <asp:Button ID="cmdOK" runat="server" Text="OK" OnClick="cmdOK_Click" />
 <asp:Button ID="cmdCancel" runat="server" Text="Cancel" OnClick="cmdCancel_Click" CausesValidation="false" />
