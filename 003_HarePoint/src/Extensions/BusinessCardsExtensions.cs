@@ -59,20 +59,20 @@ namespace HarePoint.Extensions
         }
 
         /// <summary>
-        /// Whether the name, NetBIOS ("CONTOSO") or DNS ("contoso.local"), is the forest's root domain or a
-        /// domain the root trusts; false on a machine outside a domain. The directory reader's credentials
-        /// go only to such a domain, never to a server that a request names.
+        /// Whether the domain of that name, NetBIOS ("CONTOSO") or DNS ("contoso.local"), is the forest's root
+        /// domain or a domain the root trusts; false for any other name and on a machine outside a domain.
+        /// The directory reader's credentials go only to such a domain, never to a server that a request names.
         /// </summary>
         public static bool IsForestDomain(this string name)
         {
             try
             {
                 using (Forest forest = Forest.GetCurrentForest())
+                using (Domain domain = Domain.GetDomain(new DirectoryContext(DirectoryContextType.Domain, name)))
                 {
                     var domains = new List<string> { forest.RootDomain.Name };
                     domains.AddRange(forest.RootDomain.GetAllTrustRelationships().Cast<TrustRelationshipInformation>().Select(trust => trust.TargetName));
-                    return domains.Any(domain => string.Equals(domain, name, StringComparison.OrdinalIgnoreCase)
-                                                 || string.Equals(domain.Split('.')[0], name, StringComparison.OrdinalIgnoreCase));
+                    return domains.Contains(domain.Name, StringComparer.OrdinalIgnoreCase);
                 }
             }
             catch (ActiveDirectoryObjectNotFoundException)
