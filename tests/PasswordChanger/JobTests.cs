@@ -115,6 +115,19 @@ namespace Tests.PasswordChanger
         }
 
         [Fact]
+        public void AChangeConfirmationReachesAFormsUser()
+        {
+            using (SmtpSink sink = new SmtpSink())
+            {
+                ChangeSettings(s => UseSink(s, sink));
+                AppSettings settings = AppSettings.Restore(Url);
+                using (SPSite site = new SPSite(Url))
+                    EmailUtils.SendEmail(site, site.RootWeb.SiteUsers.Single(u => u.Name == "Fred Fox"), settings.ChangeConfirmation, settings.SMTP, false);
+                Assert.Contains("To: fred@corp.test", sink.Mails);
+            }
+        }
+
+        [Fact]
         public void AnExpiredTrialStopsTheNotifications()
         {
             using (SmtpSink sink = new SmtpSink())

@@ -23,8 +23,16 @@ namespace Tests.PasswordChanger
             Assert.False(Info("CORP\\cid").Enabled);
             Assert.Equal(TimeSpan.Zero, Info("CORP\\dan").Expiration);
             Assert.True(Info("CORP\\eve").CanChange > DateTime.Now.AddHours(17));
+            Assert.Equal(29, Info("SALES\\sam").Expiration.Days);   // its DNS name is emea.corp.test
             Assert.Equal(32, Info("{machine}\\loc").Expiration.Days);
             Assert.Null(Info("NOWHERE\\x"));
+        }
+
+        [Fact]
+        public void ADomainUserWithoutAdminCredentialsChangesThePassword()
+        {
+            using (var user = new User("CORP\\ann", "Ann#Pass1", null)) user.ChangePassword("New#Pass22");
+            using (var user = new User("CORP\\ann", "New#Pass22", null)) Assert.True(user.IsAuthenticated());
         }
 
         static bool Passes(UserFilterType type, string accounts, int siteUser)

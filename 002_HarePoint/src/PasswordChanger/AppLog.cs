@@ -1,5 +1,6 @@
 using System;
 using Microsoft.SharePoint;
+using HarePoint.Diagnostics;
 
 namespace HarePoint.PasswordChanger
 {
@@ -18,20 +19,27 @@ namespace HarePoint.PasswordChanger
 			if (attempt == null)
 				return;
 
-			SPSecurity.RunWithElevatedPrivileges(() =>
-				{
-					using(var siteCollection = new SPSite(attempt.SiteCollectionUrl))
+			try
+			{
+				SPSecurity.RunWithElevatedPrivileges(() =>
 					{
-						SPList logList = siteCollection.RootWeb.Lists.TryGetList("HarePoint Password Change Log List");
-						if(logList == null) return;
+						using(var siteCollection = new SPSite(attempt.SiteCollectionUrl))
+						{
+							SPList logList = siteCollection.RootWeb.Lists.TryGetList("HarePoint Password Change Log List");
+							if(logList == null) return;
 
-						SPListItem item = logList.Items.Add();
-						item["TimeStamp"] = DateTime.Now;
-						item["User"] = attempt.User;
-						item["Result"] = attempt.Result;
-						item.Update();
-					}
-				});
+							SPListItem item = logList.Items.Add();
+							item["TimeStamp"] = DateTime.Now;
+							item["User"] = siteCollection.RootWeb.EnsureUser(attempt.User.LoginName);
+							item["Result"] = attempt.Result;
+							item.Update();
+						}
+					});
+			}
+			catch (Exception e)
+			{
+				new LogOS("HarePoint Password Change", false).WriteError(String.Format("{0} Can't write the attempt to the log list.", attempt.SiteCollectionUrl), e);
+			}
 		}
 	}
 }

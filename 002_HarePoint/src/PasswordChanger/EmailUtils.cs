@@ -78,10 +78,12 @@ namespace HarePoint.PasswordChanger
                     };
                 }
                 ServicePointManager.ServerCertificateValidationCallback = callback;
-                // Send throws on SMTP or certificate failure; the using block still disposes the
-                // message.
-                SmtpClient client = smtpSettings.GetSmtpClient();
-                client.Send(message);
+                // Send throws on SMTP or certificate failure; the using blocks still dispose the
+                // client and the message.
+                using (SmtpClient client = smtpSettings.GetSmtpClient())
+                {
+                    client.Send(message);
+                }
             }
         }
 
@@ -130,9 +132,10 @@ namespace HarePoint.PasswordChanger
                 str = str.Replace("[Domain]", user.Domain);
                 str = str.Replace("[Username]", user.Name);
             }
-            // TimeSpan.MaxValue means no expiry, so the expiry tokens stay in the text as written.
-            // Otherwise 14.5 days gives "14", and the date is now plus that span.
-            if (pwdInfo.Expiration != TimeSpan.MaxValue)
+            // Without password info (a forms user) or with TimeSpan.MaxValue (no expiry), the expiry
+            // tokens stay in the text as written. Otherwise 14.5 days gives "14", and the date is
+            // now plus that span.
+            if (pwdInfo != null && pwdInfo.Expiration != TimeSpan.MaxValue)
             {
                 str = str.Replace("[Days until password expires]", pwdInfo.Expiration.Days.ToString(siteCollection.RootWeb.UICulture));
                 str = str.Replace("[Date & Time password expires]", DateTime.Now.Add(pwdInfo.Expiration).ToString(siteCollection.RootWeb.UICulture));

@@ -49,9 +49,8 @@ namespace HarePoint.PasswordChanger {
                     try {
                         Forest forest = Forest.GetCurrentForest();
 
-                        // use root domain as default
+                        // keep the user's own domain unless a domain of the forest matches it
                         string userDomain = Domain;
-                        Domain = forest.RootDomain.Name;
 
                         // query for any other domains in the forest
                         TrustRelationshipInformationCollection trusts;
@@ -144,9 +143,7 @@ namespace HarePoint.PasswordChanger {
                             break;
                         case UserType.LocalMachine:
                             try {
-                                // The local entry is returned directly and not stored, so each
-                                // access repeats the Find.
-                                return ComputerDirectoryEntry.Children.Find(Name, "user");
+                                _userDirectoryEntry = ComputerDirectoryEntry.Children.Find(Name, "user");
                             } catch {
                                 _userDirectoryEntry = null;
                             }
@@ -272,6 +269,7 @@ namespace HarePoint.PasswordChanger {
 
             _domainDirectoryEntry = null;
             _computerDirectoryEntry = null;
+            _userDirectoryEntry.Dispose();
             _userDirectoryEntry = null;
         }
 
@@ -324,7 +322,7 @@ namespace HarePoint.PasswordChanger {
 
             // change the password
             if (Type == UserType.ActiveDirectory) {
-                if (!String.IsNullOrEmpty(_admin.Login)) {
+                if (!Credentials.IsNullOrEmpty(_admin)) {
                     // The context container is the domain's distinguished name. The admin variant
                     // binds with admin credentials, the other with the user's own.
                     using (PrincipalContext context = new PrincipalContext(ContextType.Domain, Domain, (string)DomainDirectoryEntry.Properties["distinguishedName"].Value, _admin.Login, _admin.Password)) {

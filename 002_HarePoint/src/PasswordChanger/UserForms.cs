@@ -191,7 +191,7 @@ namespace HarePoint.PasswordChanger
             if (userprofilesAssembly != (Assembly)null)
             {
                 logger.Write("FBA: Using UP assemnly.", System.Diagnostics.EventLogEntryType.Information);
-                Type ldapMemberShipProvider = userprofilesAssembly.GetType(" Microsoft.Office.Server.Security.LdapMembershipProvider");
+                Type ldapMemberShipProvider = userprofilesAssembly.GetType("Microsoft.Office.Server.Security.LdapMembershipProvider");
                 if (provider.GetType() == ldapMemberShipProvider)
                 {
                     logger.Write("FBA: Using LDAPMP.", System.Diagnostics.EventLogEntryType.Information);
@@ -199,6 +199,7 @@ namespace HarePoint.PasswordChanger
                     User u = new User(fullLogin, Password, null, true);
                     logger.Write("Cahnging Password.", System.Diagnostics.EventLogEntryType.Information);
                     u.ChangePassword(newPassword);
+                    Password = newPassword;
                     return;
                 }
             }
@@ -229,6 +230,7 @@ namespace HarePoint.PasswordChanger
                 logger.Write("Cahnging Password.", System.Diagnostics.EventLogEntryType.Information);
                 User userAD = new User(Name, domain, Password, null, UserType.ActiveDirectory);
                 userAD.ChangePassword(newPassword);
+                Password = newPassword;
                 return;
             }
             bool ok = user.ChangePassword(Password, newPassword);
