@@ -111,6 +111,10 @@ namespace Tests.PasswordChanger
                 Assert.Contains("To: ann@corp.test", sink.Mails);
                 Assert.Contains("Subject: CORP\\ann: expires in 10 days", sink.Mails);
                 Assert.Contains("Dear Ann Archer, go to http://pwd/_layouts/15/HarePointPasswordChange/UserPage.aspx", sink.Mails);
+
+                ChangeSettings(s => s.ExpirationNotification.UserFilter = new UserFilter { FilterType = UserFilterType.Include, CommaSeparatedAccounts = "CORP\\ann" });
+                RunJob(Globals.NotificationJobName);
+                Assert.Equal(2, sink.Count);
             }
         }
 

@@ -41,6 +41,7 @@ namespace Tests.PasswordChanger
             string mail = File.ReadAllText(Path.Combine(host.Run, "mail.log"));
             Assert.Contains("To: alice@contoso.local", mail);
             Assert.Contains("Subject: Test message", mail);
+            Assert.Contains("color:Red;\">Input string was not in a correct format.", host.Post(Settings, Alice, "cmdSendTestEmail=x", "txtSMTPPort=2x5").Body);
 
             string farm = File.ReadAllText(host.FarmFile);
             File.WriteAllText(host.FarmFile, farm.Replace("Email=\"alice@contoso.local\" IsSiteAdmin", "Email=\"\" IsSiteAdmin"));
@@ -81,12 +82,28 @@ namespace Tests.PasswordChanger
         }
 
         [Fact]
+        public void APopupTitleWithQuotesStaysOneScriptStringInTheWarningLinkAndTheMenuItem()
+        {
+            host.Post(Settings, Alice, "txtPopupTitle=Ann's \"passwords\"", "cmdSave=Save");
+            host.Post(Settings, Alice, "cmdShowHideIcon=x");
+            try
+            {
+                string home = host.Get("/", Alice).Body;
+                Assert.Contains("title: 'Ann\\u0027s \\&quot;passwords\\&quot;', allowMaximize", home);
+                Assert.Contains("title: &#39;Ann\\u0027s \\&quot;passwords\\&quot;&#39;, allowMaximize", home);
+            }
+            finally { host.Post(Settings, Alice, "cmdShowHideIcon=x"); }
+        }
+
+        [Fact]
         public void EmailSettingsPageSplitsTheCopyAddressesStoresThemAndHandsThemBack()
         {
             HostFixture.Response r = host.Post("/_layouts/15/HarePointPasswordChange/EmailSettingsPage.aspx?requestType=Confirmation", Alice,
                 "chkCCorBCC=on", "cc=radioBCC", "txtAdminEmails=a@x.test, b@x.test;c@x.test  d@x.test", "cmdOK=OK");
             Assert.Contains("carbonCopyType: 'BCC',\n                        adminEmails: 'a@x.test, b@x.test, c@x.test, d@x.test'", r.Body);
             Assert.Contains("<b>BCC:</b>&nbspa@x.test; b@x.test; c@x.test; d@x.test", host.Get(Settings, Alice).Body);
+            Assert.Contains("adminEmails: 'o\\'neil@x.test'", host.Post("/_layouts/15/HarePointPasswordChange/EmailSettingsPage.aspx?requestType=Confirmation", Alice,
+                "chkCCorBCC=on", "txtAdminEmails=o'neil@x.test", "cmdOK=OK").Body);
         }
 
         [Fact]

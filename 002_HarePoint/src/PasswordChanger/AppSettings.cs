@@ -196,7 +196,7 @@ namespace HarePoint.PasswordChanger
 						"SP.UI.ModalDialog.showModalDialog({{ url: '{0}', title: '{1}', allowMaximize: false }}); " +
 						"}});",
 					                     Globals.CombineUrls(spWeb.Url, "_layouts/15", "HarePointPasswordChange/UserPage.aspx"),
-					                     PopupTitle);
+					                     System.Web.HttpUtility.JavaScriptStringEncode(PopupTitle));
 
 				case PersonalActionUrlType.Relative:
 					return Globals.CombineUrls(spWeb.Url, PersonalActionUrl);

@@ -49,9 +49,9 @@ namespace HarePoint.PasswordChanger
 						    || (!settings.SMTP.Enabled && !SPUtility.IsEmailServerSet(siteCollection.RootWeb))) continue; //not verify if enhanced email is not configured
 
 						if (settings.ExpirationNotification.Optional)
-							inactiveSiteCollections.Add(siteCollection);
+							inactiveSiteCollections.Add(new SPSite(siteCollection.ID));
 						else
-							activeSiteCollections.Add(siteCollection);
+							activeSiteCollections.Add(new SPSite(siteCollection.ID));
 					}
 					catch (Exception e)
 					{
@@ -87,7 +87,7 @@ namespace HarePoint.PasswordChanger
 								{
 	                                if ((settings.ExpirationNotification.UserFilter.FilterType == UserFilterType.Inherited
 	                                     && settings.UserFilter.Filter(spUser, user))
-	                                    || (settings.ExpirationNotification.UserFilter.FilterType == UserFilterType.Exclude
+	                                    || (settings.ExpirationNotification.UserFilter.FilterType != UserFilterType.Inherited
 	                                        && settings.ExpirationNotification.UserFilter.Filter(spUser, user)))
 	                                    return user.GetPasswordInfo();
 								}

@@ -192,7 +192,7 @@ namespace HarePoint.PasswordChanger.ChangePasswordWebPart
                 {
                     if (user is UserForms
                         || (settings.ChangeConfirmation.UserFilter.FilterType == UserFilterType.Inherited && settings.UserFilter.Filter(SPContext.Current.Web.CurrentUser, user as User))
-                        || (settings.ChangeConfirmation.UserFilter.FilterType == UserFilterType.Exclude && settings.ChangeConfirmation.UserFilter.Filter(SPContext.Current.Web.CurrentUser, user as User)))
+                        || (settings.ChangeConfirmation.UserFilter.FilterType != UserFilterType.Inherited && settings.ChangeConfirmation.UserFilter.Filter(SPContext.Current.Web.CurrentUser, user as User)))
                     {
                         try
                         {
@@ -231,7 +231,8 @@ namespace HarePoint.PasswordChanger.ChangePasswordWebPart
                 {
                     (user as User).Dispose();
                 }
-                AppLog.Write(new Attempt(SPContext.Current.Site.Url, SPContext.Current.Web.CurrentUser, result));
+                if (settings.EnableLogs)
+                    AppLog.Write(new Attempt(SPContext.Current.Site.Url, SPContext.Current.Web.CurrentUser, result));
 
                 if (!string.IsNullOrEmpty(settings.OnChangeWorkflowName))
                 {
@@ -240,14 +241,17 @@ namespace HarePoint.PasswordChanger.ChangePasswordWebPart
                     {
                         SPSecurity.RunWithElevatedPrivileges(() =>
                         {
-                            SPContext.Current.Site.WorkflowManager.StartWorkflow(SPContext.Current.Site, workflow,
-                                string.Format("<Data><Login>{0}</Login><Password>{1}</Password><Email>{2}</Email><DN>{3}</DN><Success>{4}</Success></Data>",
-                                System.Security.SecurityElement.Escape(user.Login),
-                                System.Security.SecurityElement.Escape(user.Password),
-                                System.Security.SecurityElement.Escape(SPContext.Current.Web.CurrentUser.Email),
-                                System.Security.SecurityElement.Escape(user is User ? (user as User).DN : null),
-                                result == "Success" ? 1 : 0),
-                                SPWorkflowRunOptions.Synchronous | SPWorkflowRunOptions.Asynchronous);
+                            using (SPSite elevatedSite = new SPSite(SPContext.Current.Site.ID))
+                            {
+                                elevatedSite.WorkflowManager.StartWorkflow(elevatedSite, workflow,
+                                    string.Format("<Data><Login>{0}</Login><Password>{1}</Password><Email>{2}</Email><DN>{3}</DN><Success>{4}</Success></Data>",
+                                    System.Security.SecurityElement.Escape(user.Login),
+                                    System.Security.SecurityElement.Escape(user.Password),
+                                    System.Security.SecurityElement.Escape(SPContext.Current.Web.CurrentUser.Email),
+                                    System.Security.SecurityElement.Escape(user is User ? (user as User).DN : null),
+                                    result == "Success" ? 1 : 0),
+                                    SPWorkflowRunOptions.Synchronous | SPWorkflowRunOptions.Asynchronous);
+                            }
                         });
                     }
                     else

@@ -126,7 +126,7 @@ namespace HarePoint.PasswordChanger.ExpirationWarningWebPart
                 if (this.Parent is WebPart)
                     lblCanChange.Text = String.Format(Globals.GetLocalizedString("LinkToPopup"),
                         String.Format(@"<a href='' onclick=""SP.SOD.executeFunc('sp.ui.dialog.js', 'SP.UI.ModalDialog.showModalDialog', function () {{ SP.UI.ModalDialog.showModalDialog({{ url: '{0}/{1}/HarePointPasswordChange/UserPage.aspx', title: '{2}', allowMaximize: false }}); }}); return false;"">",
-                SPContext.Current.Web.Url, "_layouts/15", settings.PopupTitle), "</a>");
+                SPContext.Current.Web.Url, "_layouts/15", HttpUtility.HtmlAttributeEncode(HttpUtility.JavaScriptStringEncode(settings.PopupTitle))), "</a>");
             }
         }
     }

@@ -110,7 +110,9 @@ namespace HarePoint.PasswordChanger.Layouts
         protected void cmdOK_Click(object sender, EventArgs e)
         {
 
-            // Set by ValidateFilter when a group is picked; nothing is saved then.
+            // Set by ValidateFilter when a group is picked, or here when another validator of the
+            // page fails; nothing is saved then.
+            validationFailed = validationFailed || !IsValid;
             if (validationFailed)
                 return;
 
@@ -190,7 +192,7 @@ namespace HarePoint.PasswordChanger.Layouts
                 </script>",
 emailSettings.Subject.Replace("\\","\\\\").Replace("'", "\\'"),
 emailSettings.Message.Replace("\\", "\\\\").Replace("\r", "\\r").Replace("\n", "\\n").Replace("'", "\\'"),
-emailSettings.SendMessageInHTML.ToString().ToLower(), emailSettings.CarbonCopy, string.Join(", ", emailSettings.CarbonCopyAddresses.ToArray())));
+emailSettings.SendMessageInHTML.ToString().ToLower(), emailSettings.CarbonCopy, string.Join(", ", emailSettings.CarbonCopyAddresses.ToArray()).Replace("\\", "\\\\").Replace("'", "\\'")));
             }
         }
 

@@ -639,7 +639,6 @@ namespace HarePoint.PasswordChanger.Layouts
             SMTPSettings smtp = new SMTPSettings();
             smtp.Enabled = true;
             smtp.Host = txtSMTPDomainName.Text;
-            smtp.Port = int.Parse(txtSMTPPort.Text);
             smtp.SenderDisplayName = txtSMTPSenderDisplayName.Text;
             smtp.SenderAddress = txtSMTPSenderAddress.Text;
             smtp.ReplyToAddress = txtSMTPReplyToAddress.Text;
@@ -661,6 +660,7 @@ namespace HarePoint.PasswordChanger.Layouts
 
             try
             {
+                smtp.Port = int.Parse(txtSMTPPort.Text);
                 // Checked before sending because the test message goes to the current user's own
                 // address.
                 if (String.IsNullOrEmpty(SPContext.Current.Web.CurrentUser.Email))
