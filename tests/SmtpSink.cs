@@ -40,7 +40,7 @@ namespace Tests
         public void Dispose()
         {
             if (!server.HasExited) server.Kill();
-            server.WaitForExit();   // and for its output's reader, which would otherwise close the pipe after Dispose reused it
+            server.WaitForExit();   // lets the output reader finish first; else it may close a pipe number that the next test reuses
             server.Dispose();
         }
     }
